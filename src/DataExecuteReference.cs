@@ -189,9 +189,9 @@ namespace obdanor.addin
                 if (isSuccess != 0)
                 {
                     return UdfResult<string>.Ok(
-                        value: data ?? message ?? string.Empty,
+                        result: data ?? message ?? string.Empty,
                         code: native.Code,
-                        handlerPtr: native.HandlerPtr);
+                        handle: native.HandlerPtr);
                 }
 
                 // On failure, message is preferred, then data, then a generic text carrying the

@@ -10,7 +10,6 @@ using obdanor.addin.Helpers;
 using obdanor.addin.Logging;
 using obdanor.addin.Models;
 using obdanor.addin.Ribbon.FormHelpers;
-using obdanor.addin.ViewModels;
 using alvivel.ai.Models;
 using alvivel.ai.Providers;
 using alvivel.ai.Services;
