@@ -187,6 +187,7 @@ static Db *open_ref(const char *ref, char **err, const char *where) {
 /* ---------------- query execution ---------------- */
 static void duck_table(duckdb_result *r, Tab *t) {
     idx_t nc = duckdb_column_count(r), nr = duckdb_row_count(r);
+    if (nc == 0) return;
     t->rows = (int)nr + 1; t->cols = (int)nc;
     t->v = calloc((size_t)t->rows * t->cols + 1, sizeof(char *));
     for (idx_t c = 0; c < nc; c++) t->v[c] = xstrdup(duckdb_column_name(r, c));
@@ -215,42 +216,86 @@ static void my_table(MYSQL_RES *res, Tab *t) {
     }
 }
 
-/* duckdb_value_varchar gives '' for nested and zoned types: a single SELECT returning such a
-   column is rerouted through CAST(COLUMNS(*) AS VARCHAR). Returns the new SQL or NULL. */
-static char *duck_textify(Db *d, const char *sql) {
-    duckdb_prepared_statement ps = NULL;
-    char *out = NULL;
-    if (duckdb_prepare(d->dcon, sql, &ps) == DuckDBSuccess &&
-        duckdb_prepared_statement_type(ps) == DUCKDB_STATEMENT_TYPE_SELECT) {
-        idx_t n = duckdb_prepared_statement_column_count(ps);
-        for (idx_t c = 0; c < n && !out; c++)
-            if (duckdb_prepared_statement_column_type(ps, c) >= DT_ENUM) {
-                size_t l = strlen(sql);
-                while (l && (sql[l - 1] == ';' || isspace((unsigned char)sql[l - 1]))) l--;
-                out = fmt("SELECT CAST(COLUMNS(*) AS VARCHAR) FROM (%.*s\n) AS _txt", (int)l, sql);
-            }
+/* index of the last character outside comments and blanks (-1: none); *open: a quote left open */
+static long last_code(const char *s, int engine, int *open) {
+    long last = -1; char q = 0;
+    for (const char *p = s; *p; p++) {
+        if (q) { if (*p == q) q = 0; last = p - s; continue; }
+        if ((*p == '-' && p[1] == '-') || (*p == '#' && engine == ENG_MY)) {
+            while (*p && *p != '\n') p++;
+            if (!*p) break;
+            continue;
+        }
+        if (*p == '/' && p[1] == '*') {
+            const char *e = strstr(p + 2, "*/");
+            if (!e) break;
+            p = e + 1; continue;
+        }
+        if (*p == '\'' || *p == '"' || *p == '`') q = *p;
+        if (!isspace((unsigned char)*p)) last = p - s;
     }
-    duckdb_destroy_prepare(&ps);
-    return out;
+    if (open) *open = q != 0;
+    return last;
+}
+
+/* duckdb_value_varchar gives '' for nested and zoned types: a SELECT returning such a column
+   is rerouted through CAST(COLUMNS(*) AS VARCHAR). Returns the new SQL or NULL. */
+static char *duck_text_sql(duckdb_prepared_statement ps, const char *sql) {
+    if (duckdb_prepared_statement_type(ps) != DUCKDB_STATEMENT_TYPE_SELECT) return NULL;
+    idx_t n = duckdb_prepared_statement_column_count(ps);
+    for (idx_t c = 0; c < n; c++)
+        if (duckdb_prepared_statement_column_type(ps, c) >= DT_ENUM) {
+            char *body = xstrdup(sql);
+            long i = last_code(body, ENG_DUCK, NULL);
+            if (i >= 0 && body[i] == ';') body[i] = ' ';
+            char *out = fmt("SELECT CAST(COLUMNS(*) AS VARCHAR) FROM (%s\n) AS _txt", body);
+            free(body);
+            return out;
+        }
+    return NULL;
+}
+
+/* DuckDB: runs each statement of the text; with t, the last statement's rows */
+static int duck_run(Db *d, const char *sql, Tab *t, char **err, const char *where) {
+    duckdb_extracted_statements ex = NULL;
+    idx_t n = duckdb_extract_statements(d->dcon, sql, &ex);
+    int rc = 0;
+    if (n == 0 && duckdb_extract_statements_error(ex))
+        rc = fail(err, where, xstrdup(duckdb_extract_statements_error(ex)));
+    for (idx_t i = 0; i < n && !rc; i++) {
+        duckdb_prepared_statement ps = NULL;
+        duckdb_result r;
+        memset(&r, 0, sizeof r);
+        if (duckdb_prepare_extracted_statement(d->dcon, ex, i, &ps) != DuckDBSuccess) {
+            rc = fail(err, where, xstrdup(duckdb_prepare_error(ps)));
+            duckdb_destroy_prepare(&ps);
+            break;
+        }
+        char *alt = t && n == 1 ? duck_text_sql(ps, sql) : NULL;
+        if (alt) {
+            duckdb_destroy_prepare(&ps);
+            if (duckdb_prepare(d->dcon, alt, &ps) != DuckDBSuccess)
+                rc = fail(err, where, xstrdup(duckdb_prepare_error(ps)));
+            free(alt);
+        }
+        if (!rc && duckdb_execute_prepared(ps, &r) != DuckDBSuccess)
+            rc = fail(err, where, xstrdup(duckdb_result_error(&r)));
+        else if (!rc && t) {
+            tab_free(t);
+            if (duckdb_result_return_type(r) == DUCKDB_RESULT_TYPE_QUERY_RESULT) duck_table(&r, t);
+        }
+        duckdb_destroy_result(&r);
+        duckdb_destroy_prepare(&ps);
+    }
+    duckdb_destroy_extracted(&ex);
+    if (rc && t) tab_free(t);
+    return rc;
 }
 
 /* Runs one or more statements as text. With t, the last result set comes back (t->v NULL if none). */
 static int q_exec(Db *d, const char *sql, Tab *t, char **err, const char *where) {
     if (t) { t->v = NULL; t->rows = t->cols = 0; }
-    if (d->engine == ENG_DUCK) {
-        duckdb_result r;
-        char *alt = t ? duck_textify(d, sql) : NULL;
-        int st = duckdb_query(d->dcon, alt ? alt : sql, &r);
-        free(alt);
-        if (st != DuckDBSuccess) {
-            char *m = xstrdup(duckdb_result_error(&r));
-            duckdb_destroy_result(&r);
-            return fail(err, where, m);
-        }
-        if (t && duckdb_result_return_type(r) == DUCKDB_RESULT_TYPE_QUERY_RESULT) duck_table(&r, t);
-        duckdb_destroy_result(&r);
-        return 0;
-    }
+    if (d->engine == ENG_DUCK) return duck_run(d, sql, t, err, where);
     if (mysql_real_query(d->my, sql, strlen(sql)))
         return fail(err, where, xstrdup(mysql_error(d->my)));
     for (;;) {
@@ -273,7 +318,7 @@ static int q_exec(Db *d, const char *sql, Tab *t, char **err, const char *where)
 }
 
 /* MySQL prepared statement: binds p[0..np-1] as strings (NULL -> SQL NULL), fetches rows as text. */
-static int my_prepared(MYSQL *m, MYSQL_STMT *st, char **p, int np, Tab *t, char **err, const char *where) {
+static int my_prepared(MYSQL_STMT *st, char **p, int np, Tab *t, char **err, const char *where) {
     MYSQL_BIND pb[np > 0 ? np : 1];
     unsigned long pl[np > 0 ? np : 1];
     memset(pb, 0, sizeof pb);
@@ -284,7 +329,6 @@ static int my_prepared(MYSQL *m, MYSQL_STMT *st, char **p, int np, Tab *t, char 
         pb[i].buffer_length = pl[i];
         pb[i].length = &pl[i];
     }
-    (void)m;
     if ((np && mysql_stmt_bind_param(st, pb)) || mysql_stmt_execute(st))
         return fail(err, where, xstrdup(mysql_stmt_error(st)));
     if (!t) return 0;
@@ -349,9 +393,9 @@ static int q_params(Db *d, const char *sql, char **p, int np, Tab *t, char **err
     if (t) { t->v = NULL; t->rows = t->cols = 0; }
     if (d->engine == ENG_DUCK) {
         duckdb_prepared_statement ps = NULL;
-        char *alt = t ? duck_textify(d, sql) : NULL;
-        int st = duckdb_prepare(d->dcon, alt ? alt : sql, &ps);
-        free(alt);
+        int st = duckdb_prepare(d->dcon, sql, &ps);
+        char *alt = st == DuckDBSuccess && t ? duck_text_sql(ps, sql) : NULL;
+        if (alt) { duckdb_destroy_prepare(&ps); st = duckdb_prepare(d->dcon, alt, &ps); free(alt); }
         if (st != DuckDBSuccess) {
             char *m = xstrdup(duckdb_prepare_error(ps));
             duckdb_destroy_prepare(&ps);
@@ -375,7 +419,7 @@ static int q_params(Db *d, const char *sql, char **p, int np, Tab *t, char **err
     if (!st) return fail(err, where, xstrdup(mysql_error(d->my)));
     int rc = mysql_stmt_prepare(st, sql, strlen(sql))
         ? fail(err, where, xstrdup(mysql_stmt_error(st)))
-        : my_prepared(d->my, st, p, np, t, err, where);
+        : my_prepared(st, p, np, t, err, where);
     mysql_stmt_close(st);
     return rc;
 }
@@ -410,7 +454,7 @@ static int insert_rows(Db *d, const char *qtable, int ncols, char **cells, long 
         if (mysql_stmt_prepare(st, s.s, strlen(s.s)))
             rc = fail(err, where, xstrdup(mysql_stmt_error(st)));
         for (long r = 0; r < nrows && !rc; r++)
-            rc = my_prepared(d->my, st, cells + r * ncols, ncols, NULL, err, where);
+            rc = my_prepared(st, cells + r * ncols, ncols, NULL, err, where);
         mysql_stmt_close(st);
     }
     q_exec(d, rc ? "ROLLBACK" : "COMMIT", NULL, NULL, where);
@@ -651,20 +695,9 @@ API int execute_sql_query_api(const char *ref, const char *sql, char ***values, 
 /* ---------------- SQL script from file ---------------- */
 /* 1 when the last text outside comments is ';' (or there is no text at all) */
 static int script_terminated(const char *s, int engine) {
-    char last = ';', q = 0;
-    for (const char *p = s; *p; p++) {
-        if (q) { if (*p == q) q = 0; last = *p; continue; }
-        if (*p == '-' && p[1] == '-') { while (*p && *p != '\n') p++; if (!*p) break; continue; }
-        if (*p == '#' && engine == ENG_MY) { while (*p && *p != '\n') p++; if (!*p) break; continue; }
-        if (*p == '/' && p[1] == '*') {
-            const char *e = strstr(p + 2, "*/");
-            if (!e) break;
-            p = e + 1; continue;
-        }
-        if (*p == '\'' || *p == '"' || *p == '`') { q = *p; last = *p; continue; }
-        if (!isspace((unsigned char)*p)) last = *p;
-    }
-    return !q && last == ';';
+    int open = 0;
+    long i = last_code(s, engine, &open);
+    return i < 0 || (!open && s[i] == ';');
 }
 
 static char *run_file_impl(const char *ref, const char *path) {
@@ -681,29 +714,7 @@ static char *run_file_impl(const char *ref, const char *path) {
     fclose(f);
     const char *code = "0";
     if (!script_terminated(s.s, d->engine)) { code = "-5"; log_error(W, "script ends with an unterminated statement"); }
-    else if (d->engine == ENG_DUCK) {
-        duckdb_extracted_statements ex = NULL;
-        idx_t cnt = duckdb_extract_statements(d->dcon, s.s, &ex);
-        if (cnt == 0 && duckdb_extract_statements_error(ex)) {
-            log_error(W, duckdb_extract_statements_error(ex)); code = "-4";
-        }
-        for (idx_t i = 0; i < cnt && code[1] == 0; i++) {
-            duckdb_prepared_statement ps = NULL;
-            duckdb_result r;
-            if (duckdb_prepare_extracted_statement(d->dcon, ex, i, &ps) != DuckDBSuccess) {
-                log_error(W, duckdb_prepare_error(ps)); code = "-4";
-            } else {
-                if (duckdb_execute_prepared(ps, &r) != DuckDBSuccess) { log_error(W, duckdb_result_error(&r)); code = "-4"; }
-                duckdb_destroy_result(&r);
-            }
-            duckdb_destroy_prepare(&ps);
-        }
-        duckdb_destroy_extracted(&ex);
-    } else {
-        char *t = strip_sql(s.s);
-        if (*t && q_exec(d, s.s, NULL, NULL, W)) code = "-4";
-        free(t);
-    }
+    else if (last_code(s.s, d->engine, NULL) >= 0 && q_exec(d, s.s, NULL, NULL, W)) code = "-4";
     free(s.s);
     return xstrdup(code);
 }
@@ -727,7 +738,7 @@ static const char *my_type(int dt) {
     if (dt == DT_FLOAT || dt == DT_DOUBLE || dt == DT_DECIMAL) return "DOUBLE";
     if (dt == DT_DATE) return "DATE";
     if (dt == DT_TIME) return "TIME";
-    if (dt == DT_TIMESTAMP || (dt >= DT_TIMESTAMP_S && dt <= DT_TIMESTAMP_NS)) return "DATETIME(6)";
+    if (dt == DT_TIMESTAMP || (dt >= DT_TIMESTAMP_S && dt <= DT_TIMESTAMP_NS)) return "DATETIME";
     return "TEXT";
 }
 
@@ -828,10 +839,11 @@ static char *load_sel_impl(const char *ref, const char *table, char **cells, int
     } else sb_add(&q, "CREATE OR REPLACE TABLE ");
     sb_add(&q, qt.s); sb_add(&q, " (");
     for (int c = 0; c < cols; c++) {
-        char gen[32], *h = cells[c] ? trim(cells[c]) : NULL;  /* trims the caller's copy only */
-        if (!h || !*h) { snprintf(gen, sizeof gen, "column%d", c + 1); h = gen; }
+        char *own = xstrdup(cells[c]), *h = trim(own), gen[32];
+        if (!*h) { snprintf(gen, sizeof gen, "column%d", c + 1); h = gen; }
         if (c) sb_add(&q, ", ");
         sb_ident(&q, d->engine, h);
+        free(own);
         sb_add(&q, d->engine == ENG_MY ? " TEXT" : " VARCHAR");
     }
     sb_add(&q, ")");
@@ -874,27 +886,34 @@ static const char *ctx_col(Ctx *c, const char *name) {
     return NULL;
 }
 
-/* appends the quoted columns of a pipe spec ("*" or empty = all) */
-static int add_cols(Ctx *c, Sb *q, const char *spec, int star_ok, char **err, const char *W) {
-    char *s = xstrdup(spec), *save = NULL;
-    char *t = trim(s);
-    int n = 0, rc = 0;
-    if (!*t || !strcmp(t, "*")) {
-        if (star_ok) sb_add(q, "*");
-        else for (int i = 0; i < c->cols.cols; i++) { if (i) sb_add(q, ", "); sb_ident(q, c->d->engine, c->cols.v[i]); }
-        free(s); return 0;
-    }
-    for (char *tok = strtok_r(t, "|", &save); tok && !rc; tok = strtok_r(NULL, "|", &save)) {
+/* the table's spelling of each column in a pipe spec ("*" or empty = all); NULL after an error */
+static const char **spec_cols(Ctx *c, const char *spec, int *n, char **err, const char *W) {
+    const char **out = calloc((size_t)c->cols.cols + 1, sizeof(char *));
+    char *s = xstrdup(spec), *save = NULL, *t = trim(s);
+    *n = 0;
+    if (!*t || !strcmp(t, "*"))
+        for (int i = 0; i < c->cols.cols; i++) out[(*n)++] = c->cols.v[i];
+    for (char *tok = *n ? NULL : strtok_r(t, "|", &save); tok; tok = strtok_r(NULL, "|", &save)) {
         char *name = trim(tok);
-        if (!*name) continue;
-        const char *col = ctx_col(c, name);
-        if (!col) { rc = fail(err, W, fmt("Unknown column '%s'", name)); break; }
-        if (n++) sb_add(q, ", ");
-        sb_ident(q, c->d->engine, col);
+        if (!*name || *n >= c->cols.cols) continue;
+        if (!(out[(*n)++] = ctx_col(c, name))) {
+            fail(err, W, fmt("Unknown column '%s'", name));
+            free(out); free(s);
+            return NULL;
+        }
     }
-    if (!rc && !n) rc = fail(err, W, xstrdup("No column names provided"));
     free(s);
-    return rc;
+    return out;
+}
+
+/* appends the quoted columns of a pipe spec, comma-separated */
+static int add_cols(Ctx *c, Sb *q, const char *spec, char **err, const char *W) {
+    int n = 0;
+    const char **sc = spec_cols(c, spec, &n, err, W);
+    if (!sc) return 1;
+    for (int i = 0; i < n; i++) { if (i) sb_add(q, ", "); sb_ident(q, c->d->engine, sc[i]); }
+    free(sc);
+    return n ? 0 : fail(err, W, xstrdup("No column names provided"));
 }
 
 static int add_sort(Ctx *c, Sb *q, const char *spec, char **err, const char *W) {
@@ -948,7 +967,7 @@ static int select_like(const char *W, int distinct, const char *ref, const char 
     if (!rc) {
         sb_add(&q, distinct ? "SELECT DISTINCT " : "SELECT ");
         size_t mark = q.n;
-        rc = add_cols(&c, &q, spec ? spec : "", 0, err, W);
+        rc = add_cols(&c, &q, spec ? spec : "", err, W);
         if (!rc && distinct) {
             char *list = strdup(q.s + mark);
             sb_add(&q, " FROM "); sb_add(&q, c.qt); sb_add(&q, " ORDER BY "); sb_add(&q, list);
@@ -1017,42 +1036,26 @@ API int search_table_api(const char *ref, const char *table, const char *value, 
     static const char *W = "search_table_api";
     out_init(values, rows, cols, err);
     LOCK;
-    Ctx c; Sb q = {0}, list = {0};
-    char **p = NULL; int np = 0;
-    int rc = ctx_open(&c, ref, table, err, W);
-    if (!rc) rc = add_cols(&c, &list, spec ? spec : "*", 0, err, W);
+    Ctx c; Sb q = {0};
+    char *pat = like_contains(value), **p = NULL;
+    const char **sc = NULL;
+    int n = 0, rc = ctx_open(&c, ref, table, err, W);
+    if (!rc && !(sc = spec_cols(&c, spec ? spec : "*", &n, err, W))) rc = 1;
+    if (!rc && !n) rc = fail(err, W, xstrdup("No column names provided"));
     if (!rc) {
-        /* list holds the quoted columns joined by ", "; rebuild each as a condition */
-        char *pat = like_contains(value);
-        const char *star = spec ? spec : "*";
-        char *s = xstrdup(star), *t = trim(s), *save = NULL;
-        int all = !*t || !strcmp(t, "*");
+        /* case-insensitive partial match of the value in any listed column, compared as text */
+        p = calloc((size_t)n, sizeof(char *));
         sb_add(&q, "SELECT * FROM "); sb_add(&q, c.qt); sb_add(&q, " WHERE ");
-        p = calloc((size_t)c.cols.cols * 2 + 1, sizeof(char *));
-        for (int i = 0; all && i < c.cols.cols; i++) {
-            if (np) sb_add(&q, " OR ");
-            sb_add(&q, "LOWER(CAST("); sb_ident(&q, c.d->engine, c.cols.v[i]);
+        for (int i = 0; i < n; i++) {
+            if (i) sb_add(&q, " OR ");
+            sb_add(&q, "LOWER(CAST("); sb_ident(&q, c.d->engine, sc[i]);
             sb_add(&q, " AS "); sb_add(&q, text_type(c.d)); sb_add(&q, ")) LIKE LOWER(?) ESCAPE '!'");
-            p[np++] = pat;
+            p[i] = pat;
         }
-        for (char *tok = all ? NULL : strtok_r(t, "|", &save); tok; tok = strtok_r(NULL, "|", &save)) {
-            char *name = trim(tok);
-            if (!*name) continue;
-            if (np >= c.cols.cols * 2) break;
-            if (np) sb_add(&q, " OR ");
-            sb_add(&q, "LOWER(CAST("); sb_ident(&q, c.d->engine, ctx_col(&c, name));
-            sb_add(&q, " AS "); sb_add(&q, text_type(c.d)); sb_add(&q, ")) LIKE LOWER(?) ESCAPE '!'");
-            p[np++] = pat;
-        }
-        free(s);
         add_limit(&q, limit);
-        rc = finish(&c, &q, p, np, 0, values, rows, cols, err, W);
-        free(pat); free(p); free(list.s);
-        UNLOCK;
-        return rc;
     }
-    free(list.s);
-    rc = finish(&c, &q, NULL, 0, rc, values, rows, cols, err, W);
+    rc = finish(&c, &q, p, n, rc, values, rows, cols, err, W);
+    free(pat); free(p); free(sc);
     UNLOCK;
     return rc;
 }

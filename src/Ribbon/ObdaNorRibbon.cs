@@ -1,0 +1,54 @@
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using ExcelDna.Integration.CustomUI;
+using obdanor.addin.Ribbon.Forms;
+
+namespace obdanor.addin.Ribbon
+{
+    /// <summary>
+    /// The ObdaNor tab: each button opens one of the add-in's forms; the label shows the add-in's
+    /// version.
+    /// </summary>
+    [ComVisible(true)]
+    public class ObdaNorRibbon : ExcelRibbon
+    {
+        // One SQL IDE is kept for the session: closing it only hides it.
+        private SqlIdeForm _sqlIde;
+
+        public static string Version => Assembly.GetExecutingAssembly().GetName().Version.ToString();
+
+        public override string GetCustomUI(string RibbonID)
+        {
+            return @"<customUI xmlns='http://schemas.microsoft.com/office/2009/07/customui'>
+  <ribbon>
+    <tabs>
+      <tab id='tabObdaNor' label='ObdaNor'>
+        <group id='grpData' label='Data'>
+          <button id='btnSqlIde' label='SQL IDE' size='large' onAction='OnSqlIde' />
+          <button id='btnConnections' label='Manage Connections' size='large' onAction='OnManageConnections' />
+        </group>
+        <group id='grpAbout' label='About'>
+          <labelControl id='lblVersion' label='Version " + Version + @"' />
+        </group>
+      </tab>
+    </tabs>
+  </ribbon>
+</customUI>";
+        }
+
+        public void OnSqlIde(IRibbonControl control)
+        {
+            if (_sqlIde == null || _sqlIde.IsDisposed)
+                _sqlIde = new SqlIdeForm();
+            _sqlIde.Show();
+            _sqlIde.Activate();
+        }
+
+        public void OnManageConnections(IRibbonControl control)
+        {
+            using (var dialog = new ConnectionManagerDialog())
+                dialog.ShowDialog();
+        }
+    }
+}
