@@ -27,6 +27,7 @@ namespace obdanor.addin.Ribbon
         <group id='grpData' label='Data'>
           <button id='btnSqlIde' label='SQL IDE' size='large' onAction='OnSqlIde' />
           <button id='btnConnections' label='Manage Connections' size='large' onAction='OnManageConnections' />
+          <button id='btnAiSettings' label='AI Settings' size='large' onAction='OnAiSettings' />
         </group>
         <group id='grpAbout' label='About'>
           <labelControl id='lblVersion' label='Version " + Version + @"' />
@@ -48,6 +49,12 @@ namespace obdanor.addin.Ribbon
         public void OnManageConnections(IRibbonControl control)
         {
             using (var dialog = new ConnectionManagerDialog())
+                dialog.ShowDialog();
+        }
+
+        public void OnAiSettings(IRibbonControl control)
+        {
+            using (var dialog = new AISettingsDialog())
                 dialog.ShowDialog();
         }
     }
