@@ -93,7 +93,10 @@ namespace obdanor.addin.Tests
             AIConfigService.Save(new AIConfiguration { Endpoint = _endpoint, Model = "stub", ApiKey = "key" });
 
             using (var form = AskAi("ai_orders"))
+            {
+                Assert.Equal("SQL generated. Review, then press F5 to run.", Field<Label>(form, "_lblAiStatus").Text);
                 Assert.Equal("SELECT * FROM orders LIMIT 10;", Field<RichTextBox>(form, "_rtbSql").Text);
+            }
         }
     }
 }

@@ -398,11 +398,11 @@ namespace obdanor.addin.Ribbon.Forms
                 _lblStatus.Text = $"Save failed: {err}";
                 return;
             }
-            _lblStatus.ForeColor = Color.FromArgb(39, 174, 96);
-            _lblStatus.Text = "Saved successfully.";
             LoadConnections();
             int idx = _listConnections.Items.IndexOf(cName);
             if (idx >= 0) _listConnections.SelectedIndex = idx;
+            _lblStatus.ForeColor = Color.FromArgb(39, 174, 96);
+            _lblStatus.Text = "Saved successfully.";
         }
 
         private void BtnDelete_Click(object? sender, EventArgs e)
@@ -427,9 +427,9 @@ namespace obdanor.addin.Ribbon.Forms
                 _lblStatus.Text = $"Delete failed: {err}";
                 return;
             }
-            _lblStatus.Text = "Deleted.";
             BtnNew_Click(null, EventArgs.Empty);
             LoadConnections();
+            _lblStatus.Text = "Deleted.";
         }
     }
 }
