@@ -30,6 +30,7 @@ namespace obdanor.addin.Ribbon
           <button id='btnAiSettings' label='AI Settings' size='large' onAction='OnAiSettings' />
         </group>
         <group id='grpAbout' label='About'>
+          <button id='btnLicense' label='License' size='large' onAction='OnLicense' />
           <labelControl id='lblVersion' label='Version " + Version + @"' />
         </group>
       </tab>
@@ -49,6 +50,12 @@ namespace obdanor.addin.Ribbon
         public void OnManageConnections(IRibbonControl control)
         {
             using (var dialog = new ConnectionManagerDialog())
+                dialog.ShowDialog();
+        }
+
+        public void OnLicense(IRibbonControl control)
+        {
+            using (var dialog = new LicenseDialog())
                 dialog.ShowDialog();
         }
 

@@ -64,14 +64,14 @@ namespace obdanor.addin.Tests
             var prompt = Field<TextBox>(form, "_txtAiPrompt");
             prompt.Text = "every order";
             prompt.ForeColor = Color.Black;
+            // Mono installs WinForms' context when controls are made, and no message loop runs
+            // here: without a context the answer is handled on the thread pool.
+            SynchronizationContext.SetSynchronizationContext(null);
             form.GetType().GetMethod("BtnAiGenerate_Click", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(form, new object[] { null, EventArgs.Empty });
             var status = Field<Label>(form, "_lblAiStatus");
             for (var deadline = DateTime.Now.AddSeconds(20); status.Text.StartsWith("Generating") && DateTime.Now < deadline;)
-            {
-                Application.DoEvents();
                 Thread.Sleep(20);
-            }
             return form;
         }
 
