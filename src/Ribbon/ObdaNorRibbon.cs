@@ -15,6 +15,7 @@ namespace obdanor.addin.Ribbon
     {
         // One SQL IDE is kept for the session: closing it only hides it.
         private SqlIdeForm _sqlIde;
+        private DatabaseManagerForm _dbManager;
 
         public static string Version => Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
@@ -25,6 +26,7 @@ namespace obdanor.addin.Ribbon
     <tabs>
       <tab id='tabObdaNor' label='ObdaNor'>
         <group id='grpData' label='Data'>
+          <button id='btnDbManager' label='Database Manager' size='large' onAction='OnDatabaseManager' />
           <button id='btnSqlIde' label='SQL IDE' size='large' onAction='OnSqlIde' />
           <button id='btnConnections' label='Manage Connections' size='large' onAction='OnManageConnections' />
           <button id='btnAiSettings' label='AI Settings' size='large' onAction='OnAiSettings' />
@@ -37,6 +39,14 @@ namespace obdanor.addin.Ribbon
     </tabs>
   </ribbon>
 </customUI>";
+        }
+
+        public void OnDatabaseManager(IRibbonControl control)
+        {
+            if (_dbManager == null || _dbManager.IsDisposed)
+                _dbManager = new DatabaseManagerForm();
+            _dbManager.Show();
+            _dbManager.Activate();
         }
 
         public void OnSqlIde(IRibbonControl control)
