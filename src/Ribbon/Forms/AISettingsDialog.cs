@@ -162,18 +162,9 @@ namespace obdanor.addin.Ribbon.Forms
         {
             _lblStatus.Text = string.Empty;
 
-            string endpoint = _txtEndpoint.Text.Trim();
-            if (endpoint.Length > 0 &&
-                (!Uri.TryCreate(endpoint, UriKind.Absolute, out var uri) ||
-                 (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)))
-            {
-                _lblStatus.Text = "Endpoint must be an http:// or https:// URL.";
-                return;
-            }
-
             var cfg = new AIConfiguration
             {
-                Endpoint = endpoint,
+                Endpoint = _txtEndpoint.Text.Trim(),
                 Model    = _txtModel.Text.Trim(),
                 ApiKey   = _txtApiKey.Text.Trim()
             };
