@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using obdanor.addin.Interop;
 
@@ -37,26 +39,11 @@ namespace obdanor.addin.Helpers
                     return false;
                 }
                 // The whole catalogue is read and matched here, so no value is spliced into SQL.
-                if (DataExecuteReference.get_table_data_api(session.Handle,
-                        "SELECT database_name, connection_name, physical_location FROM databases",
-                        out IntPtr values, out int rows, out int cols, out IntPtr err) != 0)
-                {
-                    error = NativeString.Utf8(err) ?? "catalogue read failed";
-                    if (err != IntPtr.Zero) DataExecuteReference.free_string(err);
+                var rows = Query(session.Handle,
+                    "SELECT database_name, connection_name, physical_location FROM databases", out error);
+                if (rows == null)
                     return false;
-                }
-                string location = null;
-                if (values != IntPtr.Zero)
-                {
-                    var cells = new IntPtr[rows * cols];
-                    Marshal.Copy(values, cells, 0, cells.Length);
-                    for (int r = 1; r < rows && location == null; r++)
-                        if (NativeString.Utf8(cells[r * cols]) == name
-                            && BuildDbRef(NativeString.Utf8(cells[r * cols + 1]) ?? "", name) == dbRef)
-                            location = NativeString.Utf8(cells[r * cols + 2]);
-                    DataExecuteReference.free_table(values, rows, cols);
-                }
-                if (err != IntPtr.Zero) DataExecuteReference.free_string(err);
+                string location = rows.FirstOrDefault(r => r[0] == name && BuildDbRef(r[1] ?? "", name) == dbRef)?[2];
                 if (location == null)
                 {
                     error = $"database '{dbRef}' is not registered in the catalogue";
@@ -67,6 +54,40 @@ namespace obdanor.addin.Helpers
                 error = result.Success ? null : result.Error;
                 return result.Success;
             }
+        }
+
+        /// <summary>Runs a query by handle; the data rows (header dropped), or null with the error.</summary>
+        internal static List<string[]> Query(IntPtr handle, string sql, out string error)
+        {
+            int rc = DataExecuteReference.get_table_data_api(handle, sql, out IntPtr values, out int rows, out int cols, out IntPtr err);
+            error = err != IntPtr.Zero ? NativeString.Utf8(err) : null;
+            if (err != IntPtr.Zero) DataExecuteReference.free_string(err);
+            if (rc != 0)
+            {
+                error = error ?? "native returned " + rc;
+                return null;
+            }
+            var list = new List<string[]>();
+            if (values == IntPtr.Zero) return list;
+            var cells = new IntPtr[rows * cols];
+            Marshal.Copy(values, cells, 0, cells.Length);
+            for (int r = 1; r < rows; r++)
+            {
+                var row = new string[cols];
+                for (int c = 0; c < cols; c++) row[c] = NativeString.Utf8(cells[r * cols + c]);
+                list.Add(row);
+            }
+            DataExecuteReference.free_table(values, rows, cols);
+            return list;
+        }
+
+        /// <summary>Runs statements by handle; null on success, else the engine's message.</summary>
+        internal static string Exec(IntPtr handle, string sql)
+        {
+            int rc = DataExecuteReference.create_table_sql_api(handle, sql, out IntPtr err);
+            string error = err != IntPtr.Zero ? NativeString.Utf8(err) : null;
+            if (err != IntPtr.Zero) DataExecuteReference.free_string(err);
+            return rc == 0 ? null : error ?? "native returned " + rc;
         }
     }
 }

@@ -29,23 +29,6 @@ namespace obdanor.addin.Tests
             }
         }
 
-        /// <summary>Runs statements on an open handle, failing the test on an engine error.</summary>
-        public static void Sql(IntPtr handle, string sql)
-        {
-            int rc = DataExecuteReference.create_table_sql_api(handle, sql, out IntPtr err);
-            string message = Interop.NativeString.Utf8(err);
-            if (err != IntPtr.Zero) DataExecuteReference.free_string(err);
-            if (rc != 0) throw new InvalidOperationException(message);
-        }
-
-        /// <summary>Registers a database in the catalogue as EX.CREATE.DATABASE.CONNECTION does behind its licence check.</summary>
-        public static void Register(string name, string engineLabel, string location)
-        {
-            using (var session = Helpers.CatalogSession.Open())
-                Sql(session.Handle, $"DELETE FROM databases WHERE database_name = '{name}'; "
-                    + $"INSERT INTO databases (database_name, connection_name, physical_location) VALUES ('{name}', '{engineLabel}', '{location}');");
-        }
-
         public static Excel.Application Open()
         {
             lock (Gate)

@@ -88,8 +88,8 @@ namespace obdanor.addin.Tests
         {
             string path = new DBPathHelper().GetInDiskDBPath("ai_orders");
             var db = DataExecuteReference.CreateDatabaseConnectionApi("duckdb", path, 0);
-            AddIn.Sql(db.NativeHandle, "CREATE OR REPLACE TABLE orders(id INTEGER); INSERT INTO orders VALUES (1);");
-            AddIn.Register("ai_orders", "DuckDB", path);
+            Behind.Sql(db.NativeHandle, "CREATE OR REPLACE TABLE orders(id INTEGER); INSERT INTO orders VALUES (1);");
+            Behind.Register(db, "ai_orders", "DuckDB", path);
             AIConfigService.Save(new AIConfiguration { Endpoint = _endpoint, Model = "stub", ApiKey = "key" });
 
             using (var form = AskAi("ai_orders"))

@@ -42,8 +42,7 @@ namespace obdanor.addin.Tests
 
         public static void Sql(IntPtr handle, string sql)
         {
-            int rc = DataExecuteReference.create_table_sql_api(handle, sql, out IntPtr err);
-            Assert.True(rc == 0, Text(err));
+            Assert.Null(DatabaseConnectionHelper.Exec(handle, sql));
         }
 
         public static string[,] Catalogue(string sql)

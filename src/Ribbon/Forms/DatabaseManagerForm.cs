@@ -147,7 +147,7 @@ namespace obdanor.addin.Ribbon.Forms
             using (var session = CatalogSession.Open())
             {
                 if (!session.Ok) { ShowStatus(session.Error, true); return; }
-                var rows = Query(session.Handle,
+                var rows = DatabaseConnectionHelper.Query(session.Handle,
                     "SELECT database_name, connection_name, physical_location, created_on FROM databases ORDER BY database_name",
                     out string error);
                 if (rows == null) { ShowStatus(error, true); return; }
@@ -208,7 +208,7 @@ namespace obdanor.addin.Ribbon.Forms
 
             // Table or view, by name; the metadata has no type.
             var types = new Dictionary<string, string>();
-            var typeRows = Query(_handle, _engine == "mysql"
+            var typeRows = DatabaseConnectionHelper.Query(_handle, _engine == "mysql"
                 ? "SELECT TABLE_NAME, TABLE_TYPE FROM information_schema.TABLES WHERE TABLE_SCHEMA = DATABASE()"
                 : "SELECT table_name, table_type FROM information_schema.tables WHERE table_catalog = current_database() AND table_schema = 'main'",
                 out _);
@@ -268,7 +268,7 @@ namespace obdanor.addin.Ribbon.Forms
                 string path = new DBPathHelper().GetInDiskDBPath(_dbRef.Substring("duckdb://".Length));
                 return File.Exists(path) ? File.GetLastWriteTime(path).ToString("yyyy-MM-dd HH:mm") : "—";
             }
-            var rows = Query(_handle, "SELECT MAX(UPDATE_TIME) FROM information_schema.TABLES WHERE TABLE_SCHEMA = DATABASE()", out _);
+            var rows = DatabaseConnectionHelper.Query(_handle, "SELECT MAX(UPDATE_TIME) FROM information_schema.TABLES WHERE TABLE_SCHEMA = DATABASE()", out _);
             return rows != null && rows.Count > 0 && rows[0][0] != null ? rows[0][0] : "—";
         }
 
@@ -326,42 +326,6 @@ namespace obdanor.addin.Ribbon.Forms
         {
             ShowStatus(message, message != null && message.StartsWith("ERROR", StringComparison.Ordinal));
             RefreshDetails();
-        }
-
-        // ── Native helpers ────────────────────────────────────────────────────
-
-        /// <summary>Runs a query by handle; the data rows (header dropped), or null with the error.</summary>
-        internal static List<string[]> Query(IntPtr handle, string sql, out string error)
-        {
-            int rc = DataExecuteReference.get_table_data_api(handle, sql, out IntPtr values, out int rows, out int cols, out IntPtr err);
-            error = err != IntPtr.Zero ? NativeString.Utf8(err) : null;
-            if (err != IntPtr.Zero) DataExecuteReference.free_string(err);
-            if (rc != 0)
-            {
-                error = error ?? "native returned " + rc;
-                return null;
-            }
-            var list = new List<string[]>();
-            if (values == IntPtr.Zero) return list;
-            var cells = new IntPtr[rows * cols];
-            Marshal.Copy(values, cells, 0, cells.Length);
-            for (int r = 1; r < rows; r++)
-            {
-                var row = new string[cols];
-                for (int c = 0; c < cols; c++) row[c] = NativeString.Utf8(cells[r * cols + c]);
-                list.Add(row);
-            }
-            DataExecuteReference.free_table(values, rows, cols);
-            return list;
-        }
-
-        /// <summary>Runs statements by handle; null on success, else the engine's message.</summary>
-        internal static string Exec(IntPtr handle, string sql)
-        {
-            int rc = DataExecuteReference.create_table_sql_api(handle, sql, out IntPtr err);
-            string error = err != IntPtr.Zero ? NativeString.Utf8(err) : null;
-            if (err != IntPtr.Zero) DataExecuteReference.free_string(err);
-            return rc == 0 ? null : error ?? "native returned " + rc;
         }
     }
 }

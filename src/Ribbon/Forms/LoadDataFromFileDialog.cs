@@ -318,7 +318,7 @@ namespace obdanor.addin.Ribbon.Forms
             {
                 string error = Stage(out stage, out List<string> columns, out int dataRows);
                 if (error != null) { ShowStatus(error, true); return false; }
-                var result = DatabaseManagerForm.Query(stage, CsvTypeLoadHelper.BuildAnalysisSql(columns), out error);
+                var result = DatabaseConnectionHelper.Query(stage, CsvTypeLoadHelper.BuildAnalysisSql(columns), out error);
                 if (result == null || result.Count == 0) { ShowStatus("Analysis failed: " + error, true); return false; }
                 long Count(int k) => long.TryParse(result[0][k], out long v) ? v : 0;
                 for (int i = 0; i < columns.Count; i++)
@@ -345,7 +345,7 @@ namespace obdanor.addin.Ribbon.Forms
             }
             finally
             {
-                if (stage != IntPtr.Zero) DatabaseManagerForm.Exec(stage, CsvTypeLoadHelper.BuildDropStageSql());
+                if (stage != IntPtr.Zero) DatabaseConnectionHelper.Exec(stage, CsvTypeLoadHelper.BuildDropStageSql());
             }
         }
 
@@ -372,7 +372,7 @@ namespace obdanor.addin.Ribbon.Forms
                 var dates = specs.Where(s => s.type == CsvColumnType.Date).Select(s => (s.name, s.dateFormatOrNull)).ToList();
                 if (dates.Count > 0)
                 {
-                    var failures = DatabaseManagerForm.Query(stage, CsvTypeLoadHelper.BuildPerColumnDateFailureSql(dates), out error);
+                    var failures = DatabaseConnectionHelper.Query(stage, CsvTypeLoadHelper.BuildPerColumnDateFailureSql(dates), out error);
                     if (failures == null || failures.Count == 0) return "ERROR: " + error;
                     var bad = new List<string>();
                     for (int i = 0; i < dates.Count; i++)
@@ -382,20 +382,20 @@ namespace obdanor.addin.Ribbon.Forms
                 }
 
                 bool allText = specs.All(s => s.type == CsvColumnType.Text);
-                error = DatabaseManagerForm.Exec(stage, CsvTypeLoadHelper.BuildDropTableSql(table))
-                     ?? DatabaseManagerForm.Exec(stage, allText ? CsvTypeLoadHelper.BuildRenameStageSql(table) : CsvTypeLoadHelper.BuildCtasSql(table, specs));
+                error = DatabaseConnectionHelper.Exec(stage, CsvTypeLoadHelper.BuildDropTableSql(table))
+                     ?? DatabaseConnectionHelper.Exec(stage, allText ? CsvTypeLoadHelper.BuildRenameStageSql(table) : CsvTypeLoadHelper.BuildCtasSql(table, specs));
                 if (error != null) return "ERROR: " + error;
                 if (_mysql)
                 {
                     error = CopyToMySql(stage, table, specs);
-                    DatabaseManagerForm.Exec(stage, CsvTypeLoadHelper.BuildDropTableSql(table));
+                    DatabaseConnectionHelper.Exec(stage, CsvTypeLoadHelper.BuildDropTableSql(table));
                     if (error != null) return "ERROR: " + error;
                 }
                 return $"Loaded {dataRows} rows into table {table}";
             }
             finally
             {
-                if (stage != IntPtr.Zero) DatabaseManagerForm.Exec(stage, CsvTypeLoadHelper.BuildDropStageSql());
+                if (stage != IntPtr.Zero) DatabaseConnectionHelper.Exec(stage, CsvTypeLoadHelper.BuildDropStageSql());
             }
         }
 
@@ -403,7 +403,7 @@ namespace obdanor.addin.Ribbon.Forms
         private string CopyToMySql(IntPtr scratch, string table,
             List<(string name, CsvColumnType type, string dateFormatOrNull, bool autoAsTimestamp)> specs)
         {
-            var rows = DatabaseManagerForm.Query(scratch, "SELECT * FROM " + CsvTypeLoadHelper.Quote(table), out string error);
+            var rows = DatabaseConnectionHelper.Query(scratch, "SELECT * FROM " + CsvTypeLoadHelper.Quote(table), out string error);
             if (rows == null) return error;
             var cols = specs.Select(s => (s.name, s.type,
                 s.type == CsvColumnType.Date && (s.dateFormatOrNull != null ? CsvTypeLoadHelper.FormatHasTime(s.dateFormatOrNull) : s.autoAsTimestamp))).ToList();
