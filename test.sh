@@ -13,4 +13,7 @@ mariadb -e "CREATE USER IF NOT EXISTS '$OBDANOR_MYSQL_USER'@'$OBDANOR_MYSQL_HOST
 XDG_DATA_HOME="$(mktemp -d)"
 export XDG_DATA_HOME
 dotnet build examples/ExcelHost -v q -nologo
-xvfb-run -a dotnet test tests/obdanor.addin.Tests "$@"
+# -ac: no cookie to lose on the way to the test host; a display that did not come up says why.
+xvfb-run -a -e "$XDG_DATA_HOME/xvfb.log" -s "-ac -screen 0 1280x1024x24" sh -c '
+    [ -S "/tmp/.X11-unix/X${DISPLAY#:}" ] || { cat "$XDG_DATA_HOME/xvfb.log"; echo "Xvfb did not start"; exit 1; } >&2
+    exec dotnet test tests/obdanor.addin.Tests "$@"' sh "$@"
