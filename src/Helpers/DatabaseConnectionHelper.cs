@@ -60,8 +60,7 @@ namespace obdanor.addin.Helpers
         internal static List<string[]> Query(IntPtr handle, string sql, out string error)
         {
             int rc = DataExecuteReference.get_table_data_api(handle, sql, out IntPtr values, out int rows, out int cols, out IntPtr err);
-            error = err != IntPtr.Zero ? NativeString.Utf8(err) : null;
-            if (err != IntPtr.Zero) DataExecuteReference.free_string(err);
+            error = TakeText(err);
             if (rc != 0)
             {
                 error = error ?? "native returned " + rc;
@@ -85,9 +84,16 @@ namespace obdanor.addin.Helpers
         internal static string Exec(IntPtr handle, string sql)
         {
             int rc = DataExecuteReference.create_table_sql_api(handle, sql, out IntPtr err);
-            string error = err != IntPtr.Zero ? NativeString.Utf8(err) : null;
-            if (err != IntPtr.Zero) DataExecuteReference.free_string(err);
+            string error = TakeText(err);
             return rc == 0 ? null : error ?? "native returned " + rc;
+        }
+
+        /// <summary>Decodes a string the engine handed over and frees it; a zero pointer gives null.</summary>
+        internal static string TakeText(IntPtr p)
+        {
+            string text = NativeString.Utf8(p);
+            if (p != IntPtr.Zero) DataExecuteReference.free_string(p);
+            return text;
         }
     }
 }

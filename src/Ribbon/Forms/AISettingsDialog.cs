@@ -54,16 +54,16 @@ namespace obdanor.addin.Ribbon.Forms
             layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));  // spacer
             layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 48F));  // buttons
 
-            layout.Controls.Add(MakeFieldLabel("Endpoint (base URL, e.g. http://127.0.0.1:8089)"), 0,0);
-            _txtEndpoint = MakeInput();
+            layout.Controls.Add(ConnectionManagerDialog.MakeFieldLabel("Endpoint (base URL, e.g. http://127.0.0.1:8089)"), 0,0);
+            _txtEndpoint = ConnectionManagerDialog.MakeInput();
             layout.Controls.Add(_txtEndpoint, 0,1);
 
-            layout.Controls.Add(MakeFieldLabel("Model"), 0,2);
-            _txtModel = MakeInput();
+            layout.Controls.Add(ConnectionManagerDialog.MakeFieldLabel("Model"), 0,2);
+            _txtModel = ConnectionManagerDialog.MakeInput();
             layout.Controls.Add(_txtModel, 0,3);
 
-            layout.Controls.Add(MakeFieldLabel("API Key"), 0,4);
-            _txtApiKey = MakeInput();
+            layout.Controls.Add(ConnectionManagerDialog.MakeFieldLabel("API Key"), 0,4);
+            _txtApiKey = ConnectionManagerDialog.MakeInput();
             _txtApiKey.PasswordChar = '●';
             layout.Controls.Add(_txtApiKey, 0,5);
 
@@ -117,28 +117,6 @@ namespace obdanor.addin.Ribbon.Forms
             this.AcceptButton = _btnSave;
             this.CancelButton = _btnCancel;
             this.Controls.Add(layout);
-        }
-
-        private static Label MakeFieldLabel(string text)
-        {
-            return new Label
-            {
-                Text = text,
-                Dock = DockStyle.Fill,
-                Font = new Font("Segoe UI", 8.5F, FontStyle.Bold),
-                ForeColor = Color.FromArgb(44,62,80),
-                TextAlign = ContentAlignment.BottomLeft
-            };
-        }
-
-        private static TextBox MakeInput()
-        {
-            return new TextBox
-            {
-                Dock = DockStyle.Fill,
-                Font = new Font("Segoe UI", 10F),
-                BorderStyle = BorderStyle.FixedSingle
-            };
         }
 
         // ── Load / Save ───────────────────────────────────────────────────────

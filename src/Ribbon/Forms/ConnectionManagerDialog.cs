@@ -243,7 +243,7 @@ namespace obdanor.addin.Ribbon.Forms
             this.Controls.Add(split);
         }
 
-        private static Label MakeFieldLabel(string text)
+        internal static Label MakeFieldLabel(string text)
         {
             return new Label
             {
@@ -255,7 +255,7 @@ namespace obdanor.addin.Ribbon.Forms
             };
         }
 
-        private static TextBox MakeInput(string defaultText = "")
+        internal static TextBox MakeInput(string defaultText = "")
         {
             return new TextBox
             {

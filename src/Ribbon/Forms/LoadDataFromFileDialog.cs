@@ -8,7 +8,6 @@ using System.Text;
 using System.Windows.Forms;
 using ExcelDna.Integration;
 using obdanor.addin.Helpers;
-using obdanor.addin.Interop;
 using obdanor.addin.Ribbon.FormHelpers;
 using Excel = Microsoft.Office.Interop.Excel;
 
@@ -72,11 +71,11 @@ namespace obdanor.addin.Ribbon.Forms
                 layout.Controls.Add(c, 0, layout.RowCount++);
             }
 
-            AddRow(MakeLabel("File"), SizeType.Absolute, 28);
+            AddRow(ConnectionManagerDialog.MakeFieldLabel("File"), SizeType.Absolute, 28);
             var fileRow = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Margin = new Padding(0) };
             fileRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             fileRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 110));
-            _txtFile = MakeInput();
+            _txtFile = ConnectionManagerDialog.MakeInput();
             var browse = MakeButton("Browse...", Color.FromArgb(52, 152, 219));
             browse.Dock = DockStyle.Fill;
             browse.Click += Browse_Click;
@@ -84,14 +83,14 @@ namespace obdanor.addin.Ribbon.Forms
             fileRow.Controls.Add(browse, 1, 0);
             AddRow(fileRow, SizeType.Absolute, 36);
 
-            AddRow(MakeLabel("Table name"), SizeType.Absolute, 28);
-            _txtTable = MakeInput();
+            AddRow(ConnectionManagerDialog.MakeFieldLabel("Table name"), SizeType.Absolute, 28);
+            _txtTable = ConnectionManagerDialog.MakeInput();
             AddRow(_txtTable, SizeType.Absolute, 34);
 
             if (_kind == "XLSX")
             {
-                AddRow(MakeLabel("Sheet (blank: the first sheet)"), SizeType.Absolute, 28);
-                _txtSheet = MakeInput();
+                AddRow(ConnectionManagerDialog.MakeFieldLabel("Sheet (blank: the first sheet)"), SizeType.Absolute, 28);
+                _txtSheet = ConnectionManagerDialog.MakeInput();
                 AddRow(_txtSheet, SizeType.Absolute, 34);
             }
 
@@ -149,22 +148,6 @@ namespace obdanor.addin.Ribbon.Forms
             Controls.Add(layout);
             CancelButton = cancel;
         }
-
-        private static Label MakeLabel(string text) => new Label
-        {
-            Text = text,
-            Dock = DockStyle.Fill,
-            Font = new Font("Segoe UI", 8.5F, FontStyle.Bold),
-            ForeColor = Color.FromArgb(44, 62, 80),
-            TextAlign = ContentAlignment.BottomLeft
-        };
-
-        private static TextBox MakeInput() => new TextBox
-        {
-            Dock = DockStyle.Fill,
-            Font = new Font("Segoe UI", 10F),
-            BorderStyle = BorderStyle.FixedSingle
-        };
 
         private static Button MakeButton(string text, Color back)
         {
@@ -254,19 +237,12 @@ namespace obdanor.addin.Ribbon.Forms
                 IntPtr result = _kind == "TXT"
                     ? DataExecuteReference.load_txt_data(_dbRef, table, path)
                     : DataExecuteReference.load_csv_data(_dbRef, table, temp ?? path);
-                return TakeText(result) ?? "ERROR: the engine gave no answer";
+                return DatabaseConnectionHelper.TakeText(result) ?? "ERROR: the engine gave no answer";
             }
             finally
             {
                 if (temp != null) File.Delete(temp);
             }
-        }
-
-        private static string TakeText(IntPtr p)
-        {
-            string text = NativeString.Utf8(p);
-            if (p != IntPtr.Zero) DataExecuteReference.free_string(p);
-            return text;
         }
 
         // ── Typed load ────────────────────────────────────────────────────────
@@ -303,7 +279,7 @@ namespace obdanor.addin.Ribbon.Forms
                 columns.Add(cells[c].Trim() == "" ? "column" + (c + 1) : cells[c].Trim());
             dataRows = rows.Count - 1;
 
-            string message = TakeText(DataExecuteReference.load_excel_selection(stageRef, CsvTypeLoadHelper.StageTable, cells, rows.Count, cols));
+            string message = DatabaseConnectionHelper.TakeText(DataExecuteReference.load_excel_selection(stageRef, CsvTypeLoadHelper.StageTable, cells, rows.Count, cols));
             return message == null || message.StartsWith("ERROR", StringComparison.Ordinal) ? message ?? "Staging failed." : null;
         }
 
@@ -420,7 +396,7 @@ namespace obdanor.addin.Ribbon.Forms
         {
             int rc = DataExecuteReference.execute_sql_query_api(_dbRef, sql, out IntPtr values, out int rows, out int cols, null, out IntPtr err);
             if (values != IntPtr.Zero) DataExecuteReference.free_table(values, rows, cols);
-            string error = TakeText(err);
+            string error = DatabaseConnectionHelper.TakeText(err);
             return rc == 0 ? null : error ?? "native returned " + rc;
         }
 
