@@ -351,19 +351,21 @@ namespace obdanor.addin
             try
             {
 
+                object[,] dropped;
                 // Stamps the DROP statement below with this function as its origin.
                 using (WriteOriginScope.ForUdf("EX.DELETE.TABLE"))
                 {
-                    // The returned array is thrown away, so errors reported as "DB ERROR" cells
-                    // still lead to the success message. Only exceptions reach the catch.
-                    DS_ExecuteSQLQuery(
+                    dropped = DS_ExecuteSQLQuery(
                         dbRef,
                         "DROP TABLE " + SqlDialect.QuoteIdent(dbRef, tableName),
                         "");
                 }
 
-                // This message is returned whether or not the DROP succeeded inside the query
-                // function.
+                // The query function reports its failures (licence, "DB ERROR", "ERROR") as the
+                // text of a single cell; those are passed on instead of the success message.
+                string first = dropped[0, 0] as string ?? "";
+                if (first == "PLEASE CHECK THE LICENSE" || first.StartsWith("DB ERROR: ") || first.StartsWith("ERROR: "))
+                    return first;
                 return "Table Successfully Deleted";
             }
             catch (Exception ex)

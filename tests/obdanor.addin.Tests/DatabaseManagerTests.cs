@@ -94,6 +94,23 @@ namespace obdanor.addin.Tests
         }
 
         [Fact]
+        public void PreviewTextFilterOnAMariaDbTableShowsTheMatchingRows()
+        {
+            MySqlTests.People();
+            using (var form = Open("obdanor_wf_people"))
+            using (var preview = form.CreatePreview("people"))
+            {
+                const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                typeof(TablePreviewDialog).GetMethod("LoadPreview", flags).Invoke(preview, null);
+                var filter = (DataGridView)typeof(TablePreviewDialog).GetField("_filterGrid", flags).GetValue(preview);
+                filter.Rows[0].Cells[2].Value = "Oslo";
+                typeof(TablePreviewDialog).GetMethod("ApplyFilter", flags).Invoke(preview, null);
+                var grid = (DataGridView)typeof(TablePreviewDialog).GetField("_grid", flags).GetValue(preview);
+                Assert.Equal(new[] { "Ann", "Cid" }, grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[1].Value)).ToArray());
+            }
+        }
+
+        [Fact]
         public void PlainAndTypedCsvLoadsIntoDuckDbGiveTheirTypesAndRows()
         {
             AddIn.Open();

@@ -24,6 +24,7 @@ namespace obdanor.addin.Tests
             AddIn.Open();
             Assert.False(File.Exists(LicenseHelper.LicenseFilePath));
             Assert.Equal("Please check the license", DataExecuteUDF.DS_LoadCSV("duckdb://none", "t", "/nonexistent.csv"));
+            Assert.Equal("PLEASE CHECK THE LICENSE", DataExecuteUDF.DS_DeleteTable("duckdb://none", "t"));
         }
 
         private static string Refusal(string deviceId, DateTime expiry, string signature)

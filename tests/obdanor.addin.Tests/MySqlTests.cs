@@ -27,7 +27,7 @@ namespace obdanor.addin.Tests
             return Behind.Register(DataExecuteReference.CreateDatabaseConnectionApi("mysql", location, 0), database, "MySQL", location);
         }
 
-        private static string People()
+        internal static string People()
         {
             string db = MySql("obdanor_wf_people");
             Assert.Null(Behind.Execute(db, "DROP TABLE IF EXISTS people; CREATE TABLE people (id INT, name VARCHAR(20), city VARCHAR(20)); " +

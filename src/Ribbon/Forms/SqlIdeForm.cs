@@ -631,9 +631,9 @@ namespace obdanor.addin.Ribbon.Forms
                 }
                 else
                 {
-                    // Both branches give a blank line, so the new query always starts on a
-                    // separate line after the trimmed existing text.
-                    string separator = existing.TrimEnd().EndsWith(";") ? "\n\n" : "\n\n";
+                    // Text without a closing ";" gets one, then a blank line, so the new query
+                    // stays a statement of its own.
+                    string separator = existing.TrimEnd().EndsWith(";") ? "\n\n" : ";\n\n";
                     var combined = existing.TrimEnd() + separator + sql;
                     _rtbSql.Text = combined;
 

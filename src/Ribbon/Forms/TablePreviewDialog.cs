@@ -616,6 +616,7 @@ namespace obdanor.addin.Ribbon.Forms
         {
             string quotedCol = QuoteIdentifier(colName);
             string like = IsMySql ? "LIKE" : "ILIKE";
+            string text = IsMySql ? "CHAR" : "VARCHAR";
 
             string trimmed = value.Trim();
 
@@ -639,7 +640,7 @@ namespace obdanor.addin.Ribbon.Forms
                 string escaped = EscapeLiteral(trimmed);
                 // Plain text matches as a substring of the column cast to text, so the filter also
                 // works on numeric and date columns.
-                return $"CAST({quotedCol} AS VARCHAR) {like} '%{escaped}%'";
+                return $"CAST({quotedCol} AS {text}) {like} '%{escaped}%'";
             }
 
             // A pattern applies only to "=": "=ab*" becomes LIKE 'ab%' and "=a?c" becomes LIKE
@@ -648,7 +649,7 @@ namespace obdanor.addin.Ribbon.Forms
             {
                 // Wildcard equality → convert to LIKE
                 string pattern = EscapeLiteral(numPart).Replace("*", "%").Replace("?", "_");
-                return $"CAST({quotedCol} AS VARCHAR) {like} '{pattern}'";
+                return $"CAST({quotedCol} AS {text}) {like} '{pattern}'";
             }
 
             // Try parsing as number for numeric comparison
