@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using alvivel.ai.Models;
@@ -41,9 +40,6 @@ namespace obdanor.addin.Tests
             AIConfigService.Save(new AIConfiguration());
         }
 
-        private static T Field<T>(object target, string name) =>
-            (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
-
         [Fact]
         public async void ProviderReturnsTheServersTextAndRaisesItsRefusal()
         {
@@ -60,27 +56,26 @@ namespace obdanor.addin.Tests
         private static SqlIdeForm Ide(string database, string editor = "")
         {
             var form = new SqlIdeForm();
-            form.GetType().GetMethod("LoadDatabases", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
-            Field<ComboBox>(form, "_cmbDatabase").SelectedItem = database;
-            Field<RichTextBox>(form, "_rtbSql").Text = editor;
+            Behind.Call(form, "LoadDatabases");
+            Behind.Field<ComboBox>(form, "_cmbDatabase").SelectedItem = database;
+            Behind.Field<RichTextBox>(form, "_rtbSql").Text = editor;
             return form;
         }
 
-        private static void Click(object form, string handler) =>
-            form.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { null, EventArgs.Empty });
+        private static void Click(object form, string handler) => Behind.Call(form, handler, null, EventArgs.Empty);
 
         /// <summary>Fills the prompt of a new SQL IDE on the given database, presses Generate and waits for its answer.</summary>
         private static SqlIdeForm AskAi(string database, string editor = "")
         {
             var form = Ide(database, editor);
-            var prompt = Field<TextBox>(form, "_txtAiPrompt");
+            var prompt = Behind.Field<TextBox>(form, "_txtAiPrompt");
             prompt.Text = "every order";
             prompt.ForeColor = Color.Black;
             // Mono installs WinForms' context when controls are made, and no message loop runs
             // here: without a context the answer is handled on the thread pool.
             SynchronizationContext.SetSynchronizationContext(null);
             Click(form, "BtnAiGenerate_Click");
-            var status = Field<Label>(form, "_lblAiStatus");
+            var status = Behind.Field<Label>(form, "_lblAiStatus");
             for (var deadline = DateTime.Now.AddSeconds(20); status.Text.StartsWith("Generating") && DateTime.Now < deadline;)
                 Thread.Sleep(20);
             return form;
@@ -100,7 +95,7 @@ namespace obdanor.addin.Tests
         {
             AIConfigService.Save(new AIConfiguration { Endpoint = _endpoint });
             using (var form = AskAi("ai_orders"))
-                Assert.Equal("No API key configured. Open AI Settings from the ObdaNor ribbon first.", Field<Label>(form, "_lblAiStatus").Text);
+                Assert.Equal("No API key configured. Open AI Settings from the ObdaNor ribbon first.", Behind.Field<Label>(form, "_lblAiStatus").Text);
         }
 
         [Fact]
@@ -111,8 +106,8 @@ namespace obdanor.addin.Tests
 
             using (var form = AskAi("ai_orders"))
             {
-                Assert.Equal("SQL generated. Review, then press F5 to run.", Field<Label>(form, "_lblAiStatus").Text);
-                Assert.Equal("SELECT * FROM orders LIMIT 10;", Field<RichTextBox>(form, "_rtbSql").Text);
+                Assert.Equal("SQL generated. Review, then press F5 to run.", Behind.Field<Label>(form, "_lblAiStatus").Text);
+                Assert.Equal("SELECT * FROM orders LIMIT 10;", Behind.Field<RichTextBox>(form, "_rtbSql").Text);
             }
         }
 
@@ -124,8 +119,8 @@ namespace obdanor.addin.Tests
             using (var form = AskAi("ai_orders", "SELECT 42 AS answer"))
             {
                 Click(form, "BtnExecute_Click");
-                var grid = Field<DataGridView>(form, "_grid");
-                Assert.Equal("1 row returned.", Field<Label>(form, "_lblStatus").Text);
+                var grid = Behind.Field<DataGridView>(form, "_grid");
+                Assert.Equal("1 row returned.", Behind.Field<Label>(form, "_lblStatus").Text);
                 Assert.Equal("id", grid.Columns[0].HeaderText);
             }
         }
@@ -140,9 +135,9 @@ namespace obdanor.addin.Tests
             using (var form = Ide("ai_orders", "SELECT id * 10 AS tens FROM orders;"))
             {
                 Click(form, "BtnExecute_Click");
-                Assert.Equal("10", Convert.ToString(Field<DataGridView>(form, "_grid").Rows[0].Cells[0].Value));
+                Assert.Equal("10", Convert.ToString(Behind.Field<DataGridView>(form, "_grid").Rows[0].Cells[0].Value));
                 Click(form, "BtnAddToExcel_Click");
-                Assert.Equal("Formula inserted into cell E2.", Field<Label>(form, "_lblStatus").Text);
+                Assert.Equal("Formula inserted into cell E2.", Behind.Field<Label>(form, "_lblStatus").Text);
             }
             Assert.Equal("=EX.EXECUTE.SQL.QUERY(\"duckdb://ai_orders\",\"SELECT id * 10 AS tens FROM orders\",\"\")", sheet.get_Range("E2").Formula);
         }
@@ -152,14 +147,14 @@ namespace obdanor.addin.Tests
         {
             using (var dialog = new AISettingsDialog())
             {
-                Field<TextBox>(dialog, "_txtEndpoint").Text = " http://127.0.0.1:9/v1 ";
-                Field<TextBox>(dialog, "_txtModel").Text = "m1";
-                Field<TextBox>(dialog, "_txtApiKey").Text = "secret";
+                Behind.Field<TextBox>(dialog, "_txtEndpoint").Text = " http://127.0.0.1:9/v1 ";
+                Behind.Field<TextBox>(dialog, "_txtModel").Text = "m1";
+                Behind.Field<TextBox>(dialog, "_txtApiKey").Text = "secret";
                 Click(dialog, "BtnSave_Click");
             }
             using (var dialog = new AISettingsDialog())
                 Assert.Equal(new[] { "http://127.0.0.1:9/v1", "m1", "secret" },
-                    new[] { "_txtEndpoint", "_txtModel", "_txtApiKey" }.Select(f => Field<TextBox>(dialog, f).Text).ToArray());
+                    new[] { "_txtEndpoint", "_txtModel", "_txtApiKey" }.Select(f => Behind.Field<TextBox>(dialog, f).Text).ToArray());
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using obdanor.addin.Ribbon.Forms;
 using Xunit;
@@ -85,9 +84,8 @@ namespace obdanor.addin.Tests
             using (var form = Open("dbm_preview"))
             using (var preview = form.CreatePreview("people"))
             {
-                const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
-                typeof(TablePreviewDialog).GetMethod("LoadPreview", flags).Invoke(preview, null);
-                var grid = (DataGridView)typeof(TablePreviewDialog).GetField("_grid", flags).GetValue(preview);
+                Behind.Call(preview, "LoadPreview");
+                var grid = Behind.Field<DataGridView>(preview, "_grid");
                 Assert.Equal(2, grid.Rows.Count);
                 Assert.Equal("Bob", Convert.ToString(grid.Rows[1].Cells[1].Value));
             }
@@ -100,12 +98,10 @@ namespace obdanor.addin.Tests
             using (var form = Open("obdanor_wf_people"))
             using (var preview = form.CreatePreview("people"))
             {
-                const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
-                typeof(TablePreviewDialog).GetMethod("LoadPreview", flags).Invoke(preview, null);
-                var filter = (DataGridView)typeof(TablePreviewDialog).GetField("_filterGrid", flags).GetValue(preview);
-                filter.Rows[0].Cells[2].Value = "Oslo";
-                typeof(TablePreviewDialog).GetMethod("ApplyFilter", flags).Invoke(preview, null);
-                var grid = (DataGridView)typeof(TablePreviewDialog).GetField("_grid", flags).GetValue(preview);
+                Behind.Call(preview, "LoadPreview");
+                Behind.Field<DataGridView>(preview, "_filterGrid").Rows[0].Cells[2].Value = "Oslo";
+                Behind.Call(preview, "ApplyFilter");
+                var grid = Behind.Field<DataGridView>(preview, "_grid");
                 Assert.Equal(new[] { "Ann", "Cid" }, grid.Rows.Cast<DataGridViewRow>().Select(r => Convert.ToString(r.Cells[1].Value)).ToArray());
             }
         }

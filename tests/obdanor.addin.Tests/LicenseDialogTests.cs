@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -15,10 +14,8 @@ namespace obdanor.addin.Tests
     /// </summary>
     public class LicenseDialogTests
     {
-        private const BindingFlags Members = BindingFlags.NonPublic | BindingFlags.Instance;
-
-        private static T Field<T>(LicenseDialog d, string name) => (T)typeof(LicenseDialog).GetField(name, Members).GetValue(d);
-        private static Task Run(LicenseDialog d, string method) => (Task)typeof(LicenseDialog).GetMethod(method, Members).Invoke(d, null);
+        private static T Field<T>(LicenseDialog d, string name) => Behind.Field<T>(d, name);
+        private static Task Run(LicenseDialog d, string method) => (Task)Behind.Call(d, method);
         private static string Status(LicenseDialog d) => Field<Label>(d, "_lblStatus").Text;
 
         // Mono's WinForms puts its own SynchronizationContext on the thread that makes a control;

@@ -110,17 +110,23 @@ namespace obdanor.addin.Tests
             return path;
         }
 
+        /// <summary>A form's private field.</summary>
+        public static T Field<T>(object target, string name) =>
+            (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
+
+        /// <summary>Calls a form's private method; a click handler takes (null, EventArgs.Empty).</summary>
+        public static object Call(object target, string method, params object[] args) =>
+            target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
+
         /// <summary>Manage Connections: fill the fields and press Save (or Delete) through the handlers.</summary>
         public static string ConnectionDialog(string handler, string name, string host = "", string port = "", string user = "", string password = "")
         {
             using (var dialog = new ConnectionManagerDialog())
             {
-                T Field<T>(string f) => (T)typeof(ConnectionManagerDialog).GetField(f, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
                 foreach (var (field, text) in new[] { ("_txtName", name), ("_txtHost", host), ("_txtPort", port), ("_txtUser", user), ("_txtPassword", password) })
-                    Field<TextBox>(field).Text = text;
-                typeof(ConnectionManagerDialog).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(dialog, new object[] { null, EventArgs.Empty });
-                return Field<Label>("_lblStatus").Text;
+                    Field<TextBox>(dialog, field).Text = text;
+                Call(dialog, handler, null, EventArgs.Empty);
+                return Field<Label>(dialog, "_lblStatus").Text;
             }
         }
 
