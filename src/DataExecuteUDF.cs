@@ -251,6 +251,8 @@ namespace obdanor.addin
                         out IntPtr dataPtr, out int rows, out int cols, out IntPtr errPtr) != 0
                     || dataPtr == IntPtr.Zero || rows < 2)
                 {
+                    if (dataPtr != IntPtr.Zero)
+                        DataExecuteReference.free_table(dataPtr, rows, cols);
                     if (errPtr != IntPtr.Zero)
                         DataExecuteReference.free_string(errPtr);
                     return null;
@@ -414,12 +416,11 @@ namespace obdanor.addin
                 // the sheet.
                 bool needsOutputTable = string.IsNullOrWhiteSpace(outputTableName);
 
-                // Only SELECTs returned to the sheet are wrapped. 1000002 rows is the header plus
-                // 1,000,000 data rows plus one extra, which exposes an over-limit result without
-                // fetching everything. Queries written with WITH or a leading comment are not
-                // wrapped.
+                // Only SELECTs returned to the sheet are wrapped. A LIMIT above 1,000,000 data
+                // rows exposes an over-limit result without fetching everything. Queries written
+                // with WITH or a leading comment are not wrapped; a closing semicolon is left out.
                 string queryToExecute = isSelectQuery && needsOutputTable
-                    ? $"SELECT * FROM ({sql}) AS _t LIMIT 1000002"
+                    ? $"SELECT * FROM ({sql.TrimEnd().TrimEnd(';')}) AS _t LIMIT 1000002"
                     : sql;
 
                 int rc;
@@ -437,6 +438,15 @@ namespace obdanor.addin
                         out cols,
                         outputTableName,
                         out errPtr);
+                    // A wrap the engine refuses (MySQL: duplicate column names from a join) runs
+                    // the query as written.
+                    if (rc != 0 && queryToExecute != sql)
+                    {
+                        if (errPtr != IntPtr.Zero)
+                            DataExecuteReference.free_string(errPtr);
+                        rc = DataExecuteReference.execute_sql_query_api(
+                            dbName, sql, out dataPtr, out rows, out cols, outputTableName, out errPtr);
+                    }
                 }
 
                 // On failure no data pointer is freed; only the error string is.
@@ -473,8 +483,8 @@ namespace obdanor.addin
                 // QUERY EXECUTION (results returned)
                 // ---------------------------
 
-                // Hard limit: never return more than 1M rows to Excel
-                if (rows > 1000000)
+                // Hard limit: never return more than 1M rows to Excel; rows counts the header too.
+                if (rows - 1 > 1000000)
                 {
                     // The native table must be freed on this early return too, otherwise the block
                     // leaks.
@@ -553,7 +563,7 @@ namespace obdanor.addin
                 }
 
                 // The handle is cast through int, which assumes it fits in 32 bits. The
-                // NativeWindow is never released and never used after AssignHandle.
+                // NativeWindow is released once the load returns.
                 IntPtr excelHwnd = new IntPtr((int)ExcelDnaUtil.WindowHandle);
                 NativeWindow window = new NativeWindow();
                 window.AssignHandle(excelHwnd);
@@ -563,6 +573,7 @@ namespace obdanor.addin
                 {
                     ptr = DataExecuteReference.load_csv_data(dbName, tableName, path);
                 }
+                window.ReleaseHandle();
 
                 // A zero pointer gives a bare "#ERROR" text, with no native detail and no log
                 // entry.
@@ -607,7 +618,7 @@ namespace obdanor.addin
                     return "Please check the license";
                 }
 
-                // Same window setup as the CSV loader. Neither loader uses it after this.
+                // Same window setup and release as the CSV loader.
                 IntPtr excelHwnd = new IntPtr((int)ExcelDnaUtil.WindowHandle);
                 NativeWindow window = new NativeWindow();
                 window.AssignHandle(excelHwnd);
@@ -617,6 +628,7 @@ namespace obdanor.addin
                 {
                     ptr = DataExecuteReference.load_txt_data(dbName, tableName, path);
                 }
+                window.ReleaseHandle();
 
                 if (ptr == IntPtr.Zero)
                 {

@@ -74,7 +74,8 @@ namespace obdanor.addin
                     {
                         // Rotations in the same second produce the same name, so the move fails
                         // and the entry is lost.
-                        string rotated = _logFile.Replace(".log", $"-{DateTime.Now:HHmmss}.log");
+                        string rotated = Path.Combine(Path.GetDirectoryName(_logFile),
+                            Path.GetFileNameWithoutExtension(_logFile) + $"-{DateTime.Now:HHmmss}.log");
                         File.Move(_logFile, rotated);
                     }
 

@@ -60,8 +60,10 @@ namespace obdanor.addin.Functions
                 return string.Join("|", names);
             }
 
-            // Any other value, such as a number, a bool or null, is used as its text form. Null
-            // gives an empty string, which callers reject.
+            // Any other value, such as a number or a bool, is used as its text form. Null and an
+            // omitted or empty argument give an empty string, which callers reject.
+            if (columns is ExcelEmpty || columns is ExcelMissing)
+                return string.Empty;
             return (columns?.ToString() ?? string.Empty).Trim();
         }
 
@@ -284,16 +286,14 @@ namespace obdanor.addin.Functions
 
                 if (rc != 0)
                 {
-                    // This function decodes strings with PtrToStringAnsi, which uses the system
-                    // ANSI code page, not UTF-8 as the table functions do, so non-ASCII text may
-                    // come out differently.
+                    // Native strings are UTF-8, decoded as the table functions decode them.
                     var errorMsg = outError != IntPtr.Zero
-                        ? Marshal.PtrToStringAnsi(outError) ?? "Unknown error"
+                        ? NativeString.Utf8(outError) ?? "Unknown error"
                         : $"Native error code {rc}";
                     return "ERROR: " + errorMsg;
                 }
 
-                return outValue != IntPtr.Zero ? (Marshal.PtrToStringAnsi(outValue) ?? string.Empty) : string.Empty;
+                return outValue != IntPtr.Zero ? (NativeString.Utf8(outValue) ?? string.Empty) : string.Empty;
             }
             catch (Exception ex)
             {

@@ -186,11 +186,11 @@ namespace obdanor.addin.Tests
             using (var form = Open("obdanor_dbm_typed"))
             {
                 Assert.DoesNotContain(":" + Env("OBDANOR_MYSQL_PASSWORD", "obdanor") + "@", form._overview.Controls.PathValue.Text);
-                var dialog = Dialog(form, true, "amount,day,note\n1.5,2024-01-05,a\n2.25,,b\n");
-                Assert.Equal("Loaded 2 rows into table typed_mysql", Load(form, dialog, "typed_mysql"));
+                var dialog = Dialog(form, true, "amount,day,note\n1.5,2024-01-05,a\n2.25,,b\nNaN,NA,c\n");
+                Assert.Equal("Loaded 3 rows into table typed_mysql", Load(form, dialog, "typed_mysql"));
                 Assert.Equal(new[] { "decimal", "date", "text" }, Types(db, "typed_mysql"));
-                Assert.Equal(new[,] { { "amount", "day", "note" }, { "1.5000000000", "2024-01-05", "a" }, { "2.2500000000", null, "b" } },
-                    Behind.Execute(db, "SELECT * FROM typed_mysql ORDER BY amount"));
+                Assert.Equal(new[,] { { "amount", "day", "note" }, { "1.5000000000", "2024-01-05", "a" }, { "2.2500000000", null, "b" }, { null, null, "c" } },
+                    Behind.Execute(db, "SELECT * FROM typed_mysql ORDER BY amount IS NULL, amount"));
                 Assert.Contains("typed_mysql", TableCells(form));
             }
         }

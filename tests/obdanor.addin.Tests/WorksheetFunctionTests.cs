@@ -62,9 +62,14 @@ namespace obdanor.addin.Tests
         {
             if (!DatabaseConnectionHelper.EnsureConnected(dbRef, out string error))
                 return new[,] { { "DB ERROR: " + error } };
-            if (sql.TrimStart().StartsWith("SELECT", StringComparison.OrdinalIgnoreCase) && outputTable == "")
-                sql = $"SELECT * FROM ({sql}) AS _t LIMIT 1000002";
-            int rc = DataExecuteReference.execute_sql_query_api(dbRef, sql, out IntPtr v, out int rows, out int cols, outputTable, out IntPtr err);
+            string wrapped = sql.TrimStart().StartsWith("SELECT", StringComparison.OrdinalIgnoreCase) && outputTable == ""
+                ? $"SELECT * FROM ({sql.TrimEnd().TrimEnd(';')}) AS _t LIMIT 1000002" : sql;
+            int rc = DataExecuteReference.execute_sql_query_api(dbRef, wrapped, out IntPtr v, out int rows, out int cols, outputTable, out IntPtr err);
+            if (rc != 0 && wrapped != sql)
+            {
+                Text(err);
+                rc = DataExecuteReference.execute_sql_query_api(dbRef, sql, out v, out rows, out cols, outputTable, out err);
+            }
             string msg = Text(err);
             if (rc != 0) return new[,] { { "DB ERROR: " + msg } };
             return v == IntPtr.Zero ? null : Table(v, rows, cols);
@@ -385,11 +390,10 @@ namespace obdanor.addin.Tests
         {
             AddIn.Open();
             const string query = "SELECT engine_type, connection_string FROM connections WHERE connection_name = 'wf_conn'";
-            // (the status line is not asserted: selecting the saved row / clearing the form empties it)
-            Behind.ConnectionDialog("BtnSave_Click", "wf_conn", "db.example", "3307", "ann", "s3cret");
+            Assert.Equal("Saved successfully.", Behind.ConnectionDialog("BtnSave_Click", "wf_conn", "db.example", "3307", "ann", "s3cret"));
             Assert.Equal(new[] { "mysql", "ann:s3cret@db.example:3307" }, Behind.Row(Behind.Catalogue(query), 1));
             Assert.Equal("Port must be a valid number.", Behind.ConnectionDialog("BtnSave_Click", "wf_conn", "db.example", "x", "ann"));
-            Behind.ConnectionDialog("BtnDelete_Click", "wf_conn");
+            Assert.Equal("Deleted.", Behind.ConnectionDialog("BtnDelete_Click", "wf_conn"));
             Assert.Equal(1, Behind.Catalogue(query).GetLength(0));
         }
 

@@ -91,17 +91,27 @@ namespace obdanor.addin.Ribbon.FormHelpers
             switch (type)
             {
                 case CsvColumnType.Number:
-                    if (string.IsNullOrEmpty(val))
+                    if (IsAbsent(val))
                         return "NULL";
                     // A value that parses as an invariant-culture number is written without
                     // quotes; anything else, such as 1,5, is sent as a quoted string.
                     return decimal.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out _) ? val : Lit(val);
                 case CsvColumnType.Date:
-                    return string.IsNullOrEmpty(val) ? "NULL" : Lit(val);
+                    return IsAbsent(val) ? "NULL" : Lit(val);
                 default:
                     // Text columns keep empty strings as '' rather than NULL.
                     return Lit(val ?? "");
             }
+        }
+
+        /// <summary>
+        /// An absent cell as the type analysis counts it: empty, whitespace only, or NA / NAN
+        /// (a NaN number comes back from the typed stage as "nan").
+        /// </summary>
+        private static bool IsAbsent(string val)
+        {
+            string t = (val ?? "").Trim().ToUpperInvariant();
+            return t == "" || t == "NA" || t == "NAN";
         }
     }
 }

@@ -94,11 +94,10 @@ namespace obdanor.addin.Ribbon.FormHelpers
                 BackColor = Color.FromArgb(250, 250, 250)
             };
             card.MouseEnter += (s, e) => card.BackColor = Color.FromArgb(245, 245, 245);
-            // Leaving the card resets it to white, not to the initial 250 grey, so the colour
-            // after the first hover differs from the starting one.
-            card.MouseLeave += (s, e) => card.BackColor = Color.White;
-            // The paint handler rebuilds the region with a 12 pixel radius on every paint, which
-            // replaces the 15 pixel region set on resize.
+            // Leaving the card resets it to the initial 250 grey.
+            card.MouseLeave += (s, e) => card.BackColor = Color.FromArgb(250, 250, 250);
+            // The paint handler rebuilds the region with a 12 pixel radius on every paint, the
+            // same radius the resize sets.
             card.Paint += (s, e) =>
             {
                 int radius = 12;
@@ -122,7 +121,7 @@ namespace obdanor.addin.Ribbon.FormHelpers
             };
             // Recomputes the clip region whenever the size changes, because a region built for the
             // old size would cut off the grown card.
-            card.Resize += (s, e) => SetRoundedCorners(card, 15);
+            card.Resize += (s, e) => SetRoundedCorners(card, 12);
             Label titleLabel = new Label
             {
                 Text = title,
@@ -153,7 +152,7 @@ namespace obdanor.addin.Ribbon.FormHelpers
         /// </summary>
         public static void SetRoundedCorners(Control control, int radius)
         {
-            GraphicsPath path = new GraphicsPath();
+            using GraphicsPath path = new GraphicsPath();
             Rectangle rect = control.ClientRectangle;
             path.AddArc(rect.X, rect.Y, radius, radius, 180, 90);
             path.AddArc(rect.Right - radius, rect.Y, radius, radius, 270, 90);

@@ -173,7 +173,11 @@ namespace obdanor.addin.Ribbon.FormHelpers
                     return string.Empty;
 
                 int rc = DataExecuteReference.get_table_data_api(res.NativeHandle, "SHOW TABLES", out IntPtr tblData, out int tblRows, out int tblCols, out IntPtr _);
-                if (rc != 0 || tblData == IntPtr.Zero || tblRows < 2) return string.Empty;
+                if (rc != 0 || tblData == IntPtr.Zero || tblRows < 2)
+                {
+                    if (tblData != IntPtr.Zero) DataExecuteReference.free_table(tblData, tblRows, tblCols);
+                    return string.Empty;
+                }
 
                 IntPtr[] tblPtrs = new IntPtr[tblRows * tblCols];
                 Marshal.Copy(tblData, tblPtrs, 0, tblPtrs.Length);

@@ -285,7 +285,8 @@ namespace obdanor.addin.Ribbon.Forms
                 out IntPtr ptr, out int rows, out int cols, out IntPtr errPtr);
             try
             {
-                if (colRes != 0 || ptr == IntPtr.Zero || rows <= 1) return;
+                if (colRes != 0) { _lblStatus.Text = "Could not load connections: " + (NativeString.Utf8(errPtr) ?? $"native returned {colRes}"); return; }
+                if (ptr == IntPtr.Zero || rows <= 1) return;
 
                 IntPtr[] words = new IntPtr[rows * cols];
                 Marshal.Copy(ptr, words, 0, words.Length);
@@ -394,7 +395,7 @@ namespace obdanor.addin.Ribbon.Forms
             }
             if (res != 0)
             {
-                string err = errPtr != IntPtr.Zero ? NativeString.Utf8(errPtr)! : $"native returned {res}";
+                string err = DatabaseConnectionHelper.TakeText(errPtr) ?? $"native returned {res}";
                 _lblStatus.Text = $"Save failed: {err}";
                 return;
             }
@@ -423,7 +424,7 @@ namespace obdanor.addin.Ribbon.Forms
             }
             if (res != 0)
             {
-                string err = errPtr != IntPtr.Zero ? NativeString.Utf8(errPtr)! : $"native returned {res}";
+                string err = DatabaseConnectionHelper.TakeText(errPtr) ?? $"native returned {res}";
                 _lblStatus.Text = $"Delete failed: {err}";
                 return;
             }

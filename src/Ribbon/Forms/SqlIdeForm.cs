@@ -697,9 +697,11 @@ namespace obdanor.addin.Ribbon.Forms
                     // loop, which then adds nothing and leaves the combo empty.
                     if (dataPtr == IntPtr.Zero || rows == 0)
                     {
+                        if (dataPtr != IntPtr.Zero)
+                            DataExecuteReference.free_table(dataPtr, rows, cols);
                         if (errPtr != IntPtr.Zero)
                             NativeLogger.Error(
-                                "SqlIdeForm: catalog query failed — " + NativeString.Utf8(errPtr));
+                                "SqlIdeForm: catalog query failed — " + DatabaseConnectionHelper.TakeText(errPtr));
                         _lblStatus.Text = "No databases registered yet.";
                         return;
                     }
@@ -726,8 +728,7 @@ namespace obdanor.addin.Ribbon.Forms
                         }
                     }
 
-                    // The table is freed only on this path; the early return above leaves dataPtr
-                    // unfreed when rows is zero.
+                    // The table is freed here, and on the early return above.
                     DataExecuteReference.free_table(dataPtr, rows, cols);
                 }
 

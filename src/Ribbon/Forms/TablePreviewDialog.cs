@@ -359,6 +359,8 @@ namespace obdanor.addin.Ribbon.Forms
             // depends on whether a filter is active.
             if (pTable == IntPtr.Zero || rows <= 1)
             {
+                if (pTable != IntPtr.Zero)
+                    DataExecuteReference.free_table(pTable, rows, cols);
                 ShowStatusMessage(_isFiltered ? "No rows match the filter." : "Table is empty.");
                 return;
             }
