@@ -53,6 +53,9 @@ namespace obdanor.addin.Tests
             string db = People();
             Assert.Equal(new[,] { { "name", "city" }, { "Cid", "Oslo" }, { "Dora", "Tromso" } },
                 Behind.Execute(db, "SELECT name, city FROM people WHERE id > 2 ORDER BY id"));
+            // a closing semicolon, and a join's duplicate names that the subquery wrap cannot hold
+            Assert.Equal(new[,] { { "name", "name" }, { "Ann", "Ann" } },
+                Behind.Execute(db, "SELECT p.name, q.name FROM people p JOIN people q ON q.id = p.id WHERE p.id = 1;"));
             Assert.Null(Behind.Execute(db, "SELECT city, COUNT(*) AS n FROM people GROUP BY city", "city_counts"));
             Assert.Equal(new[] { "Oslo", "2" }, Behind.Row(Behind.Execute(db, "SELECT * FROM city_counts WHERE n > 1"), 1));
             Assert.Null(Behind.Execute(db, "DROP TABLE " + Helpers.SqlDialect.QuoteIdent(db, "city_counts")));
