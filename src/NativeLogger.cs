@@ -74,8 +74,7 @@ namespace obdanor.addin
                     {
                         // Rotations in the same second produce the same name, so the move fails
                         // and the entry is lost.
-                        string rotated = Path.Combine(Path.GetDirectoryName(_logFile),
-                            Path.GetFileNameWithoutExtension(_logFile) + $"-{DateTime.Now:HHmmss}.log");
+                        string rotated = Path.ChangeExtension(_logFile, null) + $"-{DateTime.Now:HHmmss}.log";
                         File.Move(_logFile, rotated);
                     }
 
