@@ -181,12 +181,9 @@ namespace obdanor.addin
                     ? NativeString.Utf8(native.Data)
                     : null;
 
-                // Copy success value IMMEDIATELY before any further native calls
-                var isSuccess = native.Success;
-
                 // On success, data is preferred over message, and an empty string is used when
                 // both are null.
-                if (isSuccess != 0)
+                if (native.Success != 0)
                 {
                     return UdfResult<string>.Ok(
                         result: data ?? message ?? string.Empty,

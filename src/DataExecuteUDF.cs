@@ -288,7 +288,7 @@ namespace obdanor.addin
         )]
         public static string DS_RunSQLFromFile(
             [ExcelArgument(Name = "db_ref", Description = "Database reference or path")]
-                    string dbName,
+                    string dbRef,
             [ExcelArgument(Name = "file_location", Description = "Full path to the .sql file to execute")]
                     string fileLocation)
         {
@@ -297,7 +297,7 @@ namespace obdanor.addin
                 IntPtr outPtr;
                 using (WriteOriginScope.ForUdf("EX.RUNSQL.FROM.FILE"))
                 {
-                    outPtr = DataExecuteReference.run_sql_from_file_api(dbName, fileLocation);
+                    outPtr = DataExecuteReference.run_sql_from_file_api(dbRef, fileLocation);
                 }
 
                 // The native code returns its status as a string code, not as an int.
@@ -386,7 +386,7 @@ namespace obdanor.addin
         )]
         public static object[,] DS_ExecuteSQLQuery(
             [ExcelArgument(Name = "db_ref", Description = "Database reference")]
-                string dbName,
+                string dbRef,
             [ExcelArgument(Name = "sql", Description = "SQL query to execute")]
                 string sql,
             [ExcelArgument(Name = "output_table_name", Description = "Table name for storing data instead of returning (Optional).")]
@@ -402,24 +402,20 @@ namespace obdanor.addin
                 }
 
                 // Check the database is connected first
-                if (!DatabaseConnectionHelper.EnsureConnected(dbName, out string errorMessage2))
+                if (!DatabaseConnectionHelper.EnsureConnected(dbRef, out string connectError))
                 {
-                    object[,] result = new object[1, 1];
-                    result[0, 0] = "DB ERROR: " + (errorMessage2 ?? "database not connected");
-                    return result;
+                    return new object[,] { { "DB ERROR: " + (connectError ?? "database not connected") } };
                 }
 
-                // Optimization 1: Limit SELECT queries at SQL level
+                // Limit SELECT queries at SQL level.
                 // We fetch extra rows to detect if the query returns more than 1M rows (but we only return up to 1M)
                 bool isSelectQuery = sql.TrimStart().StartsWith("SELECT", StringComparison.OrdinalIgnoreCase);
-                // The flag is true when no output table was given; in that case results go back to
-                // the sheet.
-                bool needsOutputTable = string.IsNullOrWhiteSpace(outputTableName);
+                bool returnsToSheet = string.IsNullOrWhiteSpace(outputTableName);
 
                 // Only SELECTs returned to the sheet are wrapped. A LIMIT above 1,000,000 data
                 // rows exposes an over-limit result without fetching everything. Queries written
                 // with WITH or a leading comment are not wrapped; a closing semicolon is left out.
-                string queryToExecute = isSelectQuery && needsOutputTable
+                string queryToExecute = isSelectQuery && returnsToSheet
                     ? $"SELECT * FROM ({sql.TrimEnd().TrimEnd(';')}) AS _t LIMIT 1000002"
                     : sql;
 
@@ -431,7 +427,7 @@ namespace obdanor.addin
                 using (WriteOriginScope.ForUdf("EX.EXECUTE.SQL.QUERY"))
                 {
                     rc = DataExecuteReference.execute_sql_query_api(
-                        dbName,
+                        dbRef,
                         queryToExecute,
                         out dataPtr,
                         out rows,
@@ -445,7 +441,7 @@ namespace obdanor.addin
                         if (errPtr != IntPtr.Zero)
                             DataExecuteReference.free_string(errPtr);
                         rc = DataExecuteReference.execute_sql_query_api(
-                            dbName, sql, out dataPtr, out rows, out cols, outputTableName, out errPtr);
+                            dbRef, sql, out dataPtr, out rows, out cols, outputTableName, out errPtr);
                     }
                 }
 
@@ -472,7 +468,7 @@ namespace obdanor.addin
                     if (!string.IsNullOrWhiteSpace(outputTableName))
                     {
                         // Non-select query storing results in table
-                        return new object[,] { { "Query executed. Results stored in table: " + dbName + " : " + outputTableName } };
+                        return new object[,] { { "Query executed. Results stored in table: " + dbRef + " : " + outputTableName } };
                     }
 
                     // Select with no output table? Should not happen but treat as ran successfully
@@ -492,7 +488,7 @@ namespace obdanor.addin
                     return new object[,] { { "ERROR: Query returns more than 1,000,000 rows. Use the outputTableName parameter to store results in a table instead." } };
                 }
 
-                // Optimization 2: Use direct array write instead of Excel.Range.Value.Set
+                // Use direct array write instead of Excel.Range.Value.Set.
                 // This eliminates expensive COM marshalling overhead
 
                 var output = new object[rows, cols];
@@ -509,8 +505,7 @@ namespace obdanor.addin
                     {
                         // Every cell comes back as text, so numbers and dates arrive in Excel as
                         // strings; a null cell becomes "".
-                        string s = Interop.NativeString.Utf8(flat[r * cols + c]) ?? "";
-                        output[r, c] = s;
+                        output[r, c] = Interop.NativeString.Utf8(flat[r * cols + c]) ?? "";
                     }
                 }
 
@@ -548,7 +543,7 @@ namespace obdanor.addin
         )]
         public static string DS_LoadCSV(
             [ExcelArgument(Name = "db_ref", Description = "Database reference")]
-                string dbName,
+                string dbRef,
             [ExcelArgument(Name = "table_name", Description = "Target table name to create or replace")]
                 string tableName,
             [ExcelArgument(Name = "path", Description = "Full path to the CSV file")]
@@ -562,16 +557,14 @@ namespace obdanor.addin
                     return "Please check the license";
                 }
 
-                // The handle is cast through int, which assumes it fits in 32 bits. The
-                // NativeWindow is released once the load returns.
-                IntPtr excelHwnd = new IntPtr((int)ExcelDnaUtil.WindowHandle);
+                // The NativeWindow is released once the load returns.
                 NativeWindow window = new NativeWindow();
-                window.AssignHandle(excelHwnd);
+                window.AssignHandle(ExcelDnaUtil.WindowHandle);
 
                 IntPtr ptr;
                 using (WriteOriginScope.ForUdf("EX.LOAD.CSV"))
                 {
-                    ptr = DataExecuteReference.load_csv_data(dbName, tableName, path);
+                    ptr = DataExecuteReference.load_csv_data(dbRef, tableName, path);
                 }
                 window.ReleaseHandle();
 
@@ -604,7 +597,7 @@ namespace obdanor.addin
         )]
         public static string DS_LoadTXT(
             [ExcelArgument(Name = "db_ref", Description = "Database reference")]
-                string dbName,
+                string dbRef,
             [ExcelArgument(Name = "table_name", Description = "Target table name to create or replace")]
                 string tableName,
             [ExcelArgument(Name = "path", Description = "Full path to the TXT file")]
@@ -619,14 +612,13 @@ namespace obdanor.addin
                 }
 
                 // Same window setup and release as the CSV loader.
-                IntPtr excelHwnd = new IntPtr((int)ExcelDnaUtil.WindowHandle);
                 NativeWindow window = new NativeWindow();
-                window.AssignHandle(excelHwnd);
+                window.AssignHandle(ExcelDnaUtil.WindowHandle);
 
                 IntPtr ptr;
                 using (WriteOriginScope.ForUdf("EX.LOAD.TXT"))
                 {
-                    ptr = DataExecuteReference.load_txt_data(dbName, tableName, path);
+                    ptr = DataExecuteReference.load_txt_data(dbRef, tableName, path);
                 }
                 window.ReleaseHandle();
 
@@ -656,7 +648,7 @@ namespace obdanor.addin
         )]
         public static string DS_LoadXLSX(
             [ExcelArgument(Name = "db_ref",     Description = "Database reference")]
-                string dbName,
+                string dbRef,
             [ExcelArgument(Name = "table_name", Description = "Target table name to create or replace")]
                 string tableName,
             [ExcelArgument(Name = "file_path",  Description = "Full path to the XLSX file")]
@@ -684,7 +676,7 @@ namespace obdanor.addin
                     IntPtr ptr;
                     using (WriteOriginScope.ForUdf("EX.LOAD.XLSX"))
                     {
-                        ptr = DataExecuteReference.load_csv_data(dbName, tableName, tempCsv);
+                        ptr = DataExecuteReference.load_csv_data(dbRef, tableName, tempCsv);
                     }
 
                     if (ptr == IntPtr.Zero)
@@ -718,7 +710,7 @@ namespace obdanor.addin
         )]
         public static string DSLoadXLSXRange(
             [ExcelArgument(Name = "db_ref", Description = "Database reference")]
-                string dbName,
+                string dbRef,
             [ExcelArgument(Name = "table_name", Description = "Target table name to create or replace")]
                 string tableName,
             [ExcelArgument(Name = "range_address", Description = "Range: \"A1:C10\", \"Sheet2!A1:C10\", or \"[Book1.xlsx]Sheet2!A1:C10\"")]
@@ -768,7 +760,7 @@ namespace obdanor.addin
                     IntPtr ptr;
                     using (WriteOriginScope.ForUdfRange("EX.LOAD.XLSX.RANGE", workbookName, sheetName, a1Address))
                     {
-                        ptr = DataExecuteReference.load_excel_selection(dbName, tableName, data, rows, cols);
+                        ptr = DataExecuteReference.load_excel_selection(dbRef, tableName, data, rows, cols);
                     }
                     // Utf8 is called before the zero check, so it must handle a zero pointer.
                     string result = Interop.NativeString.Utf8(ptr);

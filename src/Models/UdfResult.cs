@@ -72,8 +72,8 @@ namespace obdanor.addin.Models
                 return string.Empty;
 
             // If it’s already an object[,], just hand it back
-            if (r.Result is object[,] arr0)
-                return arr0;
+            if (r.Result is object[,] array)
+                return array;
 
             // Otherwise fall back to ToString()
             return r.Result.ToString();
