@@ -131,7 +131,7 @@ namespace obdanor.addin.Ribbon.FormHelpers
                 ForeColor = Color.Gray,
                 TextAlign = ContentAlignment.MiddleLeft
             };
-            Label valueLabelControl = new Label
+            valueLabel = new Label
             {
                 Text = value,
                 Dock = DockStyle.Fill,
@@ -140,9 +140,8 @@ namespace obdanor.addin.Ribbon.FormHelpers
             };
             // The fill label is added before the top label so the title docks first and the value
             // fills the space below it.
-            card.Controls.Add(valueLabelControl);
+            card.Controls.Add(valueLabel);
             card.Controls.Add(titleLabel);
-            valueLabel = valueLabelControl;
             return card;
         }
 
@@ -279,7 +278,7 @@ namespace obdanor.addin.Ribbon.FormHelpers
             excelButtons.Controls.Add(linkToCellButton);
             excelGroup.Controls.Add(excelButtons);
 
-            GroupBox detailsGroup = new GroupBox
+            GroupBox loadFromFileGroup = new GroupBox
             {
                 Text = "Load from File",
                 Dock = DockStyle.Top,
@@ -320,7 +319,7 @@ namespace obdanor.addin.Ribbon.FormHelpers
             loadButtonsTable.Controls.Add(loadCsvTypedButton, 0, 1);
             loadButtonsTable.Controls.Add(loadTxtTypedButton, 1, 1);
             loadButtonsTable.Controls.Add(loadXlsxTypedButton, 2, 1);
-            detailsGroup.Controls.Add(loadButtonsTable);
+            loadFromFileGroup.Controls.Add(loadButtonsTable);
 
             // A one-column stack of info grid, Excel group and file group; AutoSize rows let each
             // section take its natural height.
@@ -340,7 +339,7 @@ namespace obdanor.addin.Ribbon.FormHelpers
             }
             layout.Controls.Add(infoGrid, 0, 0);
             layout.Controls.Add(excelGroup, 0, 1);
-            layout.Controls.Add(detailsGroup, 0, 2);
+            layout.Controls.Add(loadFromFileGroup, 0, 2);
 
             return new OverviewDetailsControls
             {

@@ -130,15 +130,15 @@ namespace obdanor.addin.Ribbon.FormHelpers
             try
             {
                 string countSql = "SELECT COUNT(*) FROM (" + sql + ") AS __paging_count";
-                int qr = DataExecuteReference.execute_sql_query_api(dbRef, countSql, out IntPtr tData, out int tRows, out int tCols, "", out IntPtr errPtr);
+                int rc = DataExecuteReference.execute_sql_query_api(dbRef, countSql, out IntPtr tData, out int tRows, out int tCols, "", out IntPtr errPtr);
                 // Row 0 of the result table is the header, so at least 2 rows are needed for a
                 // value.
-                if (qr != 0 || tData == IntPtr.Zero || tRows < 2)
+                if (rc != 0 || tData == IntPtr.Zero || tRows < 2)
                 {
-                    string errChk = errPtr != IntPtr.Zero ? NativeString.Utf8(errPtr) ?? "" : "no result";
+                    string err = errPtr != IntPtr.Zero ? NativeString.Utf8(errPtr) ?? "" : "no result";
                     if (errPtr != IntPtr.Zero)
                         DataExecuteReference.free_string(errPtr);
-                    NativeLogger.Error($"SqlEditorHelper: COUNT query failed — {errChk}", null);
+                    NativeLogger.Error($"SqlEditorHelper: COUNT query failed — {err}", null);
                     return 0;
                 }
                 IntPtr[] tPtrs = new IntPtr[tRows * tCols];
@@ -158,7 +158,7 @@ namespace obdanor.addin.Ribbon.FormHelpers
         /// Builds one line per table, in the form "Table: name (col type, ...)". It returns an
         /// empty string for an unknown name, an empty database or any error.
         /// </summary>
-        public static string GetSchemaContext(string selectedName, Dictionary<string, (string Type, string? Path)> dbInfo)
+        public static string GetSchemaContext(string selectedName, Dictionary<string, (string ServerType, string? Location)> dbInfo)
         {
             if (string.IsNullOrWhiteSpace(selectedName) || !dbInfo.TryGetValue(selectedName, out var info))
                 return string.Empty;
@@ -167,8 +167,8 @@ namespace obdanor.addin.Ribbon.FormHelpers
             {
                 // MySQL uses the stored connection path; other types resolve the file path on disk
                 // from the name.
-                string dbPath = info.Type == "mysql" ? info.Path! : new obdanor.addin.Helpers.DBPathHelper().GetInDiskDBPath(selectedName);
-                UdfResult<string> res = DataExecuteReference.CreateDatabaseConnectionApi(info.Type, dbPath, 0);
+                string dbPath = info.ServerType == "mysql" ? info.Location! : new obdanor.addin.Helpers.DBPathHelper().GetInDiskDBPath(selectedName);
+                UdfResult<string> res = DataExecuteReference.CreateDatabaseConnectionApi(info.ServerType, dbPath, 0);
                 if (!res.Success || res.NativeHandle == IntPtr.Zero)
                     return string.Empty;
 

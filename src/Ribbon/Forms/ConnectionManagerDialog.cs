@@ -124,7 +124,7 @@ namespace obdanor.addin.Ribbon.Forms
             // rows: 2=label, 3=input, 4=label, 5=input, 6=label(port), 7=input,
             //       8=label, 9=input, 10=label, 11=input, 12=buttons
             for (int i = 0; i<10; i++)
-                rightPanel.RowStyles.Add(new RowStyle(SizeType.Absolute, i%2==0? 40F : 40F));
+                rightPanel.RowStyles.Add(new RowStyle(SizeType.Absolute, 40F));
             rightPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
 
             // Title
@@ -280,21 +280,21 @@ namespace obdanor.addin.Ribbon.Forms
                 "SELECT connection_name, connection_string FROM connections "
               + "WHERE engine_type = 'mysql' ORDER BY connection_name";
 
-            int colRes = DataExecuteReference.get_table_data_api(
+            int rc = DataExecuteReference.get_table_data_api(
                 session.Handle, sql,
                 out IntPtr ptr, out int rows, out int cols, out IntPtr errPtr);
             try
             {
-                if (colRes != 0) { _lblStatus.Text = "Could not load connections: " + (NativeString.Utf8(errPtr) ?? $"native returned {colRes}"); return; }
+                if (rc != 0) { _lblStatus.Text = "Could not load connections: " + (NativeString.Utf8(errPtr) ?? $"native returned {rc}"); return; }
                 if (ptr == IntPtr.Zero || rows <= 1) return;
 
-                IntPtr[] words = new IntPtr[rows * cols];
-                Marshal.Copy(ptr, words, 0, words.Length);
+                IntPtr[] cells = new IntPtr[rows * cols];
+                Marshal.Copy(ptr, cells, 0, cells.Length);
 
                 for (int r = 1; r < rows; r++)
                 {
-                    string name = NativeString.Utf8(words[r * cols])    ?? "";
-                    string cs   = NativeString.Utf8(words[r * cols + 1])?? "";
+                    string name = NativeString.Utf8(cells[r * cols])    ?? "";
+                    string cs   = NativeString.Utf8(cells[r * cols + 1])?? "";
                     if (string.IsNullOrWhiteSpace(name)) continue;
                     _connectionMap[name] = cs;
                     _listConnections.Items.Add(name);

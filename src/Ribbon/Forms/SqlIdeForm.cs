@@ -295,12 +295,11 @@ namespace obdanor.addin.Ribbon.Forms
                 Margin      = Padding.Empty,
                 Padding     = Padding.Empty
             };
-            var panelResults = _resultsLayout;
-            panelResults.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            panelResults.RowStyles.Add(new RowStyle(SizeType.Absolute, 26));    // Results header
-            panelResults.RowStyles.Add(new RowStyle(SizeType.Percent,  100));   // Grid
-            panelResults.RowStyles.Add(new RowStyle(SizeType.Absolute, 0));     // Pagination (hidden initially)
-            panelResults.RowStyles.Add(new RowStyle(SizeType.Absolute, 24));    // Status label
+            _resultsLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            _resultsLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 26));    // Results header
+            _resultsLayout.RowStyles.Add(new RowStyle(SizeType.Percent,  100));   // Grid
+            _resultsLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 0));     // Pagination (hidden initially)
+            _resultsLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 24));    // Status label
 
             var lblResults = new Label
             {
@@ -432,12 +431,12 @@ namespace obdanor.addin.Ribbon.Forms
             _pnlPagination.Controls.Add(_lblPageInfo);
             _pnlPagination.Controls.Add(_btnNextPage);
 
-            panelResults.Controls.Add(lblResults,     0, 0);
-            panelResults.Controls.Add(gridPanel,      0, 1);
-            panelResults.Controls.Add(_pnlPagination, 0, 2);
-            panelResults.Controls.Add(_lblStatus,     0, 3);
+            _resultsLayout.Controls.Add(lblResults,     0, 0);
+            _resultsLayout.Controls.Add(gridPanel,      0, 1);
+            _resultsLayout.Controls.Add(_pnlPagination, 0, 2);
+            _resultsLayout.Controls.Add(_lblStatus,     0, 3);
 
-            _split.Panel2.Controls.Add(panelResults);
+            _split.Panel2.Controls.Add(_resultsLayout);
 
             _mainLayout.Controls.Add(_split,  0, 2);
             Controls.Add(_mainLayout);
@@ -634,10 +633,9 @@ namespace obdanor.addin.Ribbon.Forms
                     // Text without a closing ";" gets one, then a blank line, so the new query
                     // stays a statement of its own.
                     string separator = existing.TrimEnd().EndsWith(";") ? "\n\n" : ";\n\n";
-                    var combined = existing.TrimEnd() + separator + sql;
-                    _rtbSql.Text = combined;
+                    _rtbSql.Text = existing.TrimEnd() + separator + sql;
 
-                    // The offset is measured on the trimmed text, matching how combined was built.
+                    // The offset is measured on the trimmed text, matching how the new text was built.
                     // With "SELECT 1;  " existing, the start is 9 + 2 = 11.
                     int newBlockStart = existing.TrimEnd().Length + separator.Length;
                     _rtbSql.SelectionStart  = newBlockStart;
@@ -940,8 +938,7 @@ namespace obdanor.addin.Ribbon.Forms
 
             // The rows value counts the header row, so the data count is one less. A page
             // returning 1001 rows shows 1000.
-            int totalRowsWithHeader = rows;
-            int dataRowCount        = totalRowsWithHeader - 1;
+            int dataRowCount        = rows - 1;
             _btnAddToExcel.Enabled  = dataRowCount > 0;
 
             if (paginated)
@@ -1213,8 +1210,7 @@ namespace obdanor.addin.Ribbon.Forms
                 if (dlg.ShowDialog() != DialogResult.OK) return;
                 try
                 {
-                    string raw = System.IO.File.ReadAllText(dlg.FileName);
-                    _rtbSql.Text       = raw;
+                    _rtbSql.Text       = System.IO.File.ReadAllText(dlg.FileName);
                     // Assigning Text above raises TextChanged, which sets _isDirty. It is reset
                     // afterwards so a freshly imported file counts as clean.
                     _isDirty           = false;

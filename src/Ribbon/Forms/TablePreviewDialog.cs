@@ -624,17 +624,17 @@ namespace obdanor.addin.Ribbon.Forms
 
             // Check for comparison prefixes: >=, <=, !=, <>, >, <, =
             string? prefix = null;
-            string numPart = trimmed;
+            string operand = trimmed;
 
             // Two-character prefixes are checked before one-character ones, so ">=" is not read as
             // ">" followed by "=5"; "!=" is treated as "<>".
-            if (trimmed.StartsWith(">="))      { prefix = ">=";  numPart = trimmed.Substring(2).Trim(); }
-            else if (trimmed.StartsWith("<="))  { prefix = "<=";  numPart = trimmed.Substring(2).Trim(); }
-            else if (trimmed.StartsWith("<>"))  { prefix = "<>";  numPart = trimmed.Substring(2).Trim(); }
-            else if (trimmed.StartsWith("!="))  { prefix = "<>";  numPart = trimmed.Substring(2).Trim(); }
-            else if (trimmed.StartsWith(">"))   { prefix = ">";   numPart = trimmed.Substring(1).Trim(); }
-            else if (trimmed.StartsWith("<"))   { prefix = "<";   numPart = trimmed.Substring(1).Trim(); }
-            else if (trimmed.StartsWith("="))   { prefix = "=";   numPart = trimmed.Substring(1).Trim(); }
+            if (trimmed.StartsWith(">="))      { prefix = ">=";  operand = trimmed.Substring(2).Trim(); }
+            else if (trimmed.StartsWith("<="))  { prefix = "<=";  operand = trimmed.Substring(2).Trim(); }
+            else if (trimmed.StartsWith("<>"))  { prefix = "<>";  operand = trimmed.Substring(2).Trim(); }
+            else if (trimmed.StartsWith("!="))  { prefix = "<>";  operand = trimmed.Substring(2).Trim(); }
+            else if (trimmed.StartsWith(">"))   { prefix = ">";   operand = trimmed.Substring(1).Trim(); }
+            else if (trimmed.StartsWith("<"))   { prefix = "<";   operand = trimmed.Substring(1).Trim(); }
+            else if (trimmed.StartsWith("="))   { prefix = "=";   operand = trimmed.Substring(1).Trim(); }
 
             // If no prefix, treat the whole thing as a text search
             if (prefix == null)
@@ -647,15 +647,15 @@ namespace obdanor.addin.Ribbon.Forms
 
             // A pattern applies only to "=": "=ab*" becomes LIKE 'ab%' and "=a?c" becomes LIKE
             // 'a_c'; literal % or _ typed by the user still act as wildcards.
-            if (prefix == "=" && (numPart.Contains("*") || numPart.Contains("?")))
+            if (prefix == "=" && (operand.Contains("*") || operand.Contains("?")))
             {
                 // Wildcard equality → convert to LIKE
-                string pattern = EscapeLiteral(numPart).Replace("*", "%").Replace("?", "_");
+                string pattern = EscapeLiteral(operand).Replace("*", "%").Replace("?", "_");
                 return $"CAST({quotedCol} AS {text}) {like} '{pattern}'";
             }
 
             // Try parsing as number for numeric comparison
-            if (double.TryParse(numPart, System.Globalization.NumberStyles.Any,
+            if (double.TryParse(operand, System.Globalization.NumberStyles.Any,
                     System.Globalization.CultureInfo.InvariantCulture, out double numVal)
                 && prefix != "=" && prefix != "<>")
             {
@@ -667,8 +667,7 @@ namespace obdanor.addin.Ribbon.Forms
             }
 
             // Fallback: compare against the value as a text literal
-            string escaped2 = EscapeLiteral(numPart);
-            return $"{quotedCol} {prefix} '{escaped2}'";
+            return $"{quotedCol} {prefix} '{EscapeLiteral(operand)}'";
         }
 
         private string QuoteIdentifier(string name)
