@@ -150,7 +150,7 @@ namespace obdanor.addin
                             return apiResult.Result ?? string.Empty;
                         }
 
-                        IntPtr masterHandler = session.Handle;
+                        IntPtr catalogHandle = session.Handle;
 
                         // Stamp every statement of this catalog registration with this function as its origin.
                         using (Logging.WriteOriginScope.ForUdf("EX.CREATE.DATABASE.CONNECTION"))
@@ -163,7 +163,7 @@ namespace obdanor.addin
                             // two statements are not in one transaction, so if the insert fails
                             // the old row is gone too.
                             int deleteRc = DataExecuteReference.create_table_sql_api(
-                                masterHandler,
+                                catalogHandle,
                                 deleteSql,
                                 out IntPtr delErr
                             );
@@ -187,7 +187,7 @@ namespace obdanor.addin
                             // The connection_name column receives the engine label ("DuckDB" or
                             // "MySQL"), not the saved connection name that was passed in.
                             int insRc = DataExecuteReference.create_table_sql_api(
-                                masterHandler,
+                                catalogHandle,
                                 insertSql,
                                 out IntPtr insErr
                             );

@@ -11,10 +11,10 @@ namespace obdanor.addin
     {
         private const string CoreDll = "alvivel.core.dll";
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+        [DllImport("kernel32.dll", SetLastError = true)]
         static extern bool SetDllDirectory(string lpPathName);
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+        [DllImport("kernel32.dll", SetLastError = true)]
         static extern bool SetCurrentDirectory(string lpPathName);
 
         [DllImport("kernel32", SetLastError = true)]
@@ -87,7 +87,7 @@ namespace obdanor.addin
                     // Probe individual dependency DLLs to find which one is missing/blocked
                     var depNames = new[] { "vcruntime140.dll", "vcruntime140_1.dll", "msvcp140.dll",
                         "msvcp140_1.dll", "msvcp140_2.dll", "duckdb.dll", "libmysql.dll", "alvivel.data.dll" };
-                    var diag = new System.Text.StringBuilder();
+                    var diag = new StringBuilder();
                     diag.AppendLine($"Dependency probe (SetDllDirectory='{addinFolder}'):");
                     foreach (var dep in depNames)
                     {
