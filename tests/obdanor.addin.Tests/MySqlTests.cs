@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using obdanor.addin.Functions;
+using obdanor.addin.Helpers;
 using Xunit;
 using Excel = Microsoft.Office.Interop.Excel;
 
@@ -68,7 +69,7 @@ namespace obdanor.addin.Tests
             var app = AddIn.Open();
             string db = MySql("obdanor_wf_load");
             string csv = Behind.TempFile(".csv", "id,name,price\n1,pen,1.5\n2,ink,2.25\n");
-            Assert.Equal("Loaded 2 rows into table csv_items", Behind.Text(DataExecuteReference.load_csv_data(db, "csv_items", csv)));
+            Assert.Equal("Loaded 2 rows into table csv_items", DatabaseConnectionHelper.TakeText(DataExecuteReference.load_csv_data(db, "csv_items", csv)));
             Assert.Equal(new[,] { { "id", "name", "price" }, { "1", "pen", "1.5" }, { "2", "ink", "2.25" } }, Behind.Execute(db, "SELECT * FROM csv_items ORDER BY id"));
 
 

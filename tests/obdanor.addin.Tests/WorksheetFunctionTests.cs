@@ -51,7 +51,7 @@ namespace obdanor.addin.Tests
             {
                 Assert.True(session.Ok, session.Error);
                 int rc = DataExecuteReference.get_table_data_api(session.Handle, sql, out IntPtr v, out int rows, out int cols, out IntPtr err);
-                string msg = Text(err);
+                string msg = DatabaseConnectionHelper.TakeText(err);
                 Assert.True(rc == 0, msg);
                 return Table(v, rows, cols);
             }
@@ -67,20 +67,12 @@ namespace obdanor.addin.Tests
             int rc = DataExecuteReference.execute_sql_query_api(dbRef, wrapped, out IntPtr v, out int rows, out int cols, outputTable, out IntPtr err);
             if (rc != 0 && wrapped != sql)
             {
-                Text(err);
+                DatabaseConnectionHelper.TakeText(err);
                 rc = DataExecuteReference.execute_sql_query_api(dbRef, sql, out v, out rows, out cols, outputTable, out err);
             }
-            string msg = Text(err);
+            string msg = DatabaseConnectionHelper.TakeText(err);
             if (rc != 0) return new[,] { { "DB ERROR: " + msg } };
             return v == IntPtr.Zero ? null : Table(v, rows, cols);
-        }
-
-        /// <summary>A native string, copied then freed.</summary>
-        public static string Text(IntPtr p)
-        {
-            string text = Marshal.PtrToStringAnsi(p);   // UTF-8 under Mono
-            if (p != IntPtr.Zero) DataExecuteReference.free_string(p);
-            return text;
         }
 
         public static string[,] Table(IntPtr v, int rows, int cols)
@@ -105,7 +97,7 @@ namespace obdanor.addin.Tests
             for (int r = 1; r <= rows; r++)
                 for (int c = 1; c <= cols; c++)
                     data[i++] = values[r, c]?.ToString() ?? "";
-            return Text(DataExecuteReference.load_excel_selection(dbRef, table, data, rows, cols));
+            return DatabaseConnectionHelper.TakeText(DataExecuteReference.load_excel_selection(dbRef, table, data, rows, cols));
         }
 
         public static string TempFile(string ext, string content)
@@ -202,7 +194,7 @@ namespace obdanor.addin.Tests
             AddIn.Open();
             string db = Behind.DuckDb("wf_load");
             string csv = Behind.TempFile(".csv", "id,name,price\n1,pen,1.5\n2,ink,2.25\n3,pad,3\n");
-            Assert.Equal("Loaded 3 rows into table csv_items", Behind.Text(DataExecuteReference.load_csv_data(db, "csv_items", csv)));
+            Assert.Equal("Loaded 3 rows into table csv_items", DatabaseConnectionHelper.TakeText(DataExecuteReference.load_csv_data(db, "csv_items", csv)));
             var t = Behind.Execute(db, "SELECT * FROM csv_items ORDER BY id");
             Assert.Equal(new[] { "id", "name", "price" }, Behind.Row(t, 0));
             Assert.Equal(new[] { "2", "ink", "2.25" }, Behind.Row(t, 2));
@@ -214,7 +206,7 @@ namespace obdanor.addin.Tests
             AddIn.Open();
             string db = Behind.DuckDb("wf_load");
             string txt = Behind.TempFile(".txt", "code|label\nA|first\nB|second\n");
-            Assert.Equal("Loaded 2 rows into table txt_items", Behind.Text(DataExecuteReference.load_txt_data(db, "txt_items", txt)));
+            Assert.Equal("Loaded 2 rows into table txt_items", DatabaseConnectionHelper.TakeText(DataExecuteReference.load_txt_data(db, "txt_items", txt)));
             Assert.Equal(new[,] { { "code", "label" }, { "A", "first" }, { "B", "second" } }, Behind.Execute(db, "SELECT * FROM txt_items ORDER BY code"));
         }
 
@@ -227,7 +219,7 @@ namespace obdanor.addin.Tests
             WriteXlsx(xlsx, "Data", new[] { "item", "qty" }, new[] { "bolt", "7" }, new[] { "nut", "9" });
             // EX.LOAD.XLSX after its guard: the sheet through Excel to a temporary CSV, then the CSV load
             string csv = LoadDataFromFileDialog.XlsxToTempCsv(xlsx, "Data");
-            try { Assert.Equal("Loaded 2 rows into table xlsx_items", Behind.Text(DataExecuteReference.load_csv_data(db, "xlsx_items", csv))); }
+            try { Assert.Equal("Loaded 2 rows into table xlsx_items", DatabaseConnectionHelper.TakeText(DataExecuteReference.load_csv_data(db, "xlsx_items", csv))); }
             finally { File.Delete(csv); }
             Assert.Equal(new[,] { { "item", "qty" }, { "bolt", "7" }, { "nut", "9" } }, Behind.Execute(db, "SELECT * FROM xlsx_items ORDER BY qty"));
         }
@@ -408,7 +400,7 @@ namespace obdanor.addin.Tests
                 int rc = DataExecuteReference.execute_sql_query_api(db, "SELECT 1", out IntPtr v, out _, out _, "", out IntPtr err);
                 Assert.Equal(IntPtr.Zero, v);
                 Assert.NotEqual(0, rc);
-                Assert.Contains("not connected", Behind.Text(err));
+                Assert.Contains("not connected", DatabaseConnectionHelper.TakeText(err));
                 Assert.Equal("1", Behind.Execute(db, "SELECT 1 AS one")[1, 0]);   // reconnects from the catalogue
             }
             finally { new ExcelEntry().AutoOpen(); }   // the add-in stays loaded for the tests after this one
